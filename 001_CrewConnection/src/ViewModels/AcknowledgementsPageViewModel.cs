@@ -45,9 +45,9 @@ namespace CrewConnection.ViewModels
         {
             // These reads block on .Result inside the constructor, so the files are read
             // synchronously before the page can bind.
-            var licensesJson = Extensions.ReadFileAsync("Licenses.json").Result;
-            var mitJson = Extensions.ReadFileAsync("mit.json").Result;
-            var apacheJson = Extensions.ReadFileAsync("apache.json").Result;
+            var licensesJson = Utils.Extensions.ReadFileAsync("Licenses.json").Result;
+            var mitJson = Utils.Extensions.ReadFileAsync("mit.json").Result;
+            var apacheJson = Utils.Extensions.ReadFileAsync("apache.json").Result;
 
             var mitDescription = (string)JObject.Parse(mitJson)["Description"];
             var apacheDescription = (string)JObject.Parse(apacheJson)["Description"];

@@ -9,8 +9,6 @@ using CrewConnection.Resx;
 using CrewConnection.Services.ConnectionSuiteAPI.Base;
 using CrewConnection.Services.Networking;
 using CrewConnection.Services.Networking.Base;
-using CrewConnection.Shared.Enums;
-using CrewConnection.Shared.Interfaces;
 using CrewConnection.Utils;
 using CrewConnection.ViewModels.Base;
 using Newtonsoft.Json;

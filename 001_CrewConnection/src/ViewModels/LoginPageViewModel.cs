@@ -100,6 +100,29 @@ namespace CrewConnection.ViewModels
             set => SetProperty(ref suggestedUserNamesList, value);
         }
 
+        bool suggestedUsernamesIsVisible;
+        public bool SuggestedUsernamesIsVisible
+        {
+            get => suggestedUsernamesIsVisible;
+            set => SetProperty(ref suggestedUsernamesIsVisible, value);
+        }
+
+        AutoCompleteInfo selectedSuggestedUsername;
+        public AutoCompleteInfo SelectedSuggestedUsername
+        {
+            get => selectedSuggestedUsername;
+            set
+            {
+                // Picking a suggestion fills the username field and closes the list.
+                if (SetProperty(ref selectedSuggestedUsername, value) && value != null)
+                {
+                    finishedUsername = value.Email;
+                    Username.Value = value.Email;
+                    SuggestedUsernamesIsVisible = false;
+                }
+            }
+        }
+
         bool isVerified;
         public bool IsVerified
         {
@@ -312,6 +335,52 @@ namespace CrewConnection.ViewModels
                 }));
             }
         }
+        Command usernameChangedEventCommand;
+        public Command UsernameChangedEventCommand
+        {
+            get
+            {
+                return usernameChangedEventCommand ?? (usernameChangedEventCommand = new Command(async (props) =>
+                {
+                    await SuggestUsernamesAsync();
+                }));
+            }
+        }
+
+        /// <summary>
+        /// Asks the server for the users whose address holds what is typed, and shows them under
+        /// the username field. Errors only hide the list: typing shows no alerts.
+        /// </summary>
+        private async Task SuggestUsernamesAsync()
+        {
+            var part = Username?.Value;
+            if (!finishedInitializing || !_beaconService.IsVerified || string.IsNullOrEmpty(part) || part == finishedUsername)
+            {
+                SuggestedUsernamesIsVisible = false;
+                return;
+            }
+
+            SearchingForUsers = true;
+            try
+            {
+                var found = await _connectionSuiteAPIService.AutoCompleteAsync(part);
+                // A later keystroke has asked again; its answer is the one to show.
+                if (Username.Value != part)
+                    return;
+                SelectedSuggestedUsername = null;
+                SuggestedUserNamesList = new ObservableCollection<AutoCompleteInfo>(found ?? new AutoCompleteInfo[0]);
+                SuggestedUsernamesIsVisible = SuggestedUserNamesList.Count > 0;
+            }
+            catch (Exception e) when (e is PostToServerAsyncException || e is ServerException || e is ApiException)
+            {
+                SuggestedUsernamesIsVisible = false;
+            }
+            finally
+            {
+                SearchingForUsers = false;
+            }
+        }
+
         Command enterIpAdressCommand;
 
         public Command EnterIpAdressCommand

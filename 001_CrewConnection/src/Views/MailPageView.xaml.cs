@@ -41,7 +41,7 @@ namespace CrewConnection.Views
                     await Navigation.PopModalAsync();
                     Settings.LoggedInAndPressed = false;
                 }),
-                Text = Resources.CloseText
+                Text = Resx.Resources.CloseText
             });
         }
 
@@ -93,8 +93,8 @@ namespace CrewConnection.Views
                 // When the server address is unknown, the user may retry; each accepted retry
                 // re-runs the whole handler with the same event, so a still-unknown address
                 // prompts again.
-                if (await Application.Current.MainPage.DisplayAlert(Resources.ErrorText,
-                    $"{Resources.ErrorFailedToNavigate} - Try again?", Resources.OkText, Resources.CancelText))
+                if (await Application.Current.MainPage.DisplayAlert(Resx.Resources.ErrorText,
+                    $"{Resx.Resources.ErrorFailedToNavigate} - Try again?", Resx.Resources.OkText, Resx.Resources.CancelText))
                 {
                     Navigate(source, e);
                 }
@@ -112,8 +112,8 @@ namespace CrewConnection.Views
                 }
                 catch (ServerUrlNullException)
                 {
-                    Application.Current.MainPage.DisplayAlert(Resources.ErrorText, Resources.ErrorFailedToNavigate,
-                        Resources.OkText);
+                    Application.Current.MainPage.DisplayAlert(Resx.Resources.ErrorText, Resx.Resources.ErrorFailedToNavigate,
+                        Resx.Resources.OkText);
                 }
             }
         }

@@ -121,7 +121,7 @@ namespace CrewConnection.Views
 
             // The alert is not awaited. The continuation runs after the user answers, and
             // task.Result is true only when OK is chosen.
-            DisplayAlert(Resources.AlertText, Resources.AskSignOut, Resources.OkText, Resources.CancelText)
+            DisplayAlert(Resx.Resources.AlertText, Resx.Resources.AskSignOut, Resx.Resources.OkText, Resx.Resources.CancelText)
                 .ContinueWith(async task =>
                 {
                     if (task.Result) // User Select Ok
@@ -138,7 +138,7 @@ namespace CrewConnection.Views
                         {
                             // A timed-out logout shows an error but does not return, so
                             // ForgetMeAsync and the local cleanup below still run.
-                            await DisplayAlert(Resources.ErrorText, Resources.ErrorUnableToSignOut, Resources.OkText, Resources.CancelText);
+                            await DisplayAlert(Resx.Resources.ErrorText, Resx.Resources.ErrorUnableToSignOut, Resx.Resources.OkText, Resx.Resources.CancelText);
                         }
                         catch (PostToServerAsyncException re)
                         {

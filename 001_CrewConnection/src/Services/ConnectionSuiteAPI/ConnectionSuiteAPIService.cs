@@ -48,17 +48,17 @@ namespace CrewConnection.Services.ConnectionSuiteAPI
         public ConnectionSuiteAPIService(IBeaconService _beaconService, HttpClientService httpClientService)
         {
             MessagingCenter.Subscribe<object>(this, 
-                Constants.Constants.KEEP_CONNECTION_TO_THE_SERVER, 
+                Constants.KEEP_CONNECTION_TO_THE_SERVER, 
                 async (sender) => 
                 { 
                     await IsSomeoneLoggedInAsync(); 
                 });
 
             //Unsubscribe if we should stop logging in
-            MessagingCenter.Subscribe<object>(this, Constants.Constants.LOG_OUT, (sender) =>
+            MessagingCenter.Subscribe<object>(this, Constants.LOG_OUT, (sender) =>
             {
-                MessagingCenter.Unsubscribe<object>(this, Constants.Constants.KEEP_CONNECTION_TO_THE_SERVER);
-                MessagingCenter.Unsubscribe<object>(this, Constants.Constants.LOG_OUT);
+                MessagingCenter.Unsubscribe<object>(this, Constants.KEEP_CONNECTION_TO_THE_SERVER);
+                MessagingCenter.Unsubscribe<object>(this, Constants.LOG_OUT);
             });
             RetryPolicy = InitializeRetryPolicy();
             beaconService = _beaconService;

@@ -1,0 +1,7 @@
+namespace CrewConnection.Services.Networking.Base
+{
+    public interface IConnectivityService
+    {
+        bool IsConnectedToWifi();
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in for Refractored.XamForms.PullToRefresh: the layout with its bindable properties; the
+// device's `refresh` command plays the pull gesture by calling Pull().
+using System.Windows.Input;
+using Xamarin.Forms;
+
+namespace Refractored.XamForms.PullToRefresh
+{
+    public class PullToRefreshLayout : ContentView
+    {
+        public static readonly BindableProperty IsPullToRefreshEnabledProperty =
+            BindableProperty.Create(nameof(IsPullToRefreshEnabled), typeof(bool), typeof(PullToRefreshLayout), true);
+        public static readonly BindableProperty IsRefreshingProperty =
+            BindableProperty.Create(nameof(IsRefreshing), typeof(bool), typeof(PullToRefreshLayout), false, BindingMode.TwoWay);
+        public static readonly BindableProperty RefreshCommandProperty =
+            BindableProperty.Create(nameof(RefreshCommand), typeof(ICommand), typeof(PullToRefreshLayout));
+        public static readonly BindableProperty RefreshColorProperty =
+            BindableProperty.Create(nameof(RefreshColor), typeof(Color), typeof(PullToRefreshLayout), Color.Default);
+
+        public bool IsPullToRefreshEnabled { get => (bool)GetValue(IsPullToRefreshEnabledProperty); set => SetValue(IsPullToRefreshEnabledProperty, value); }
+        public bool IsRefreshing { get => (bool)GetValue(IsRefreshingProperty); set => SetValue(IsRefreshingProperty, value); }
+        public ICommand RefreshCommand { get => (ICommand)GetValue(RefreshCommandProperty); set => SetValue(RefreshCommandProperty, value); }
+        public Color RefreshColor { get => (Color)GetValue(RefreshColorProperty); set => SetValue(RefreshColorProperty, value); }
+
+        /// <summary>The pull gesture: runs the refresh command when pulling is enabled.</summary>
+        public void Pull()
+        {
+            if (!IsPullToRefreshEnabled || RefreshCommand == null || !RefreshCommand.CanExecute(null))
+                return;
+            RefreshCommand.Execute(null);
+        }
+    }
+}
+
+namespace Refractored.XamForms.PullToRefresh.Droid
+{
+    public static class PullToRefreshLayoutRenderer
+    {
+        public static void Init() { }
+    }
+}
