@@ -18,7 +18,7 @@ namespace CrewConnection.Droid
 
             var port = _port;
 
-            var ep = new IPEndPoint(IPAddress.Broadcast, port);
+            var ep = new IPEndPoint(IPAddress.Parse(Helpers.Settings.BeaconAddressSetting), port);
 
             client.Send(discoveryRequestData, discoveryRequestData.Length, ep);
 

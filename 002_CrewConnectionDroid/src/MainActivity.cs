@@ -17,6 +17,7 @@ using Plugin.Permissions;
 using Plugin.CurrentActivity;
 using CrewConnection.Droid.Services;
 using Android.Net;
+using Xamarin.Forms.Platform.Android;
 
 [assembly: MetaData("com.google.android.gms.version", Value = "@integer/google_play_services_version")]
 [assembly: UsesLibrary("org.apache.http.legacy", Required = false)]

@@ -49,10 +49,18 @@ namespace StandIns
                 File.AppendAllText(Path.Combine(DataFolder, "device.log"), DateTime.Now.ToString("HH:mm:ss ") + line + Environment.NewLine);
         }
 
+        /// <summary>Names of the app's view ids (Resource.Id), filled in by the device.</summary>
+        public static readonly Dictionary<int, string> ViewNames = new Dictionary<int, string>();
+
+        public static string ViewName(int id) => ViewNames.TryGetValue(id, out var name) ? name : id.ToString();
+
+        /// <summary>Where the device prints what the phone shows outside the app (browser links).</summary>
+        public static Action<string> Print = Console.WriteLine;
+
         /// <summary>The notification shade, by notification id.</summary>
         public static readonly Dictionary<int, ShadeEntry> Shade = new Dictionary<int, ShadeEntry>();
 
-        internal static Dictionary<string, T> Load<T>(string file)
+        public static Dictionary<string, T> Load<T>(string file)
         {
             var path = Path.Combine(DataFolder, file);
             return File.Exists(path)
@@ -60,7 +68,7 @@ namespace StandIns
                 : new Dictionary<string, T>();
         }
 
-        internal static void Save<T>(string file, Dictionary<string, T> values) =>
+        public static void Save<T>(string file, Dictionary<string, T> values) =>
             File.WriteAllText(Path.Combine(DataFolder, file), JsonConvert.SerializeObject(values, Formatting.Indented));
     }
 }

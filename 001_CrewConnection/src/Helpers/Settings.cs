@@ -28,6 +28,13 @@ namespace CrewConnection.Helpers
             set => AppSettings.AddOrUpdateValue(nameof(PortSetting), value);
         }
 
+        /// <summary>Where the beacon datagram is sent: the broadcast address unless set.</summary>
+        public static string BeaconAddressSetting
+        {
+            get => AppSettings.GetValueOrDefault(nameof(BeaconAddressSetting), "255.255.255.255");
+            set => AppSettings.AddOrUpdateValue(nameof(BeaconAddressSetting), value);
+        }
+
         public static bool IsNetworkControlEnabled
         {
             get => AppSettings.GetValueOrDefault(nameof(IsNetworkControlEnabled), false);
