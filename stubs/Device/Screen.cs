@@ -131,7 +131,7 @@ public class Screen : INavigation
         }
         DrawPage(top, d);
         foreach (var alert in alerts)
-            d.Lines.Add($"[alert] {alert.Title}: {alert.Message}  <{alert.Accept}>" + (alert.Cancel == null ? "" : $" <{alert.Cancel}>"));
+            d.Lines.Add($"[alert] {alert.Title}: {alert.Message} " + string.Concat(new[] { alert.Accept, alert.Cancel }.Where(b => b != null).Select(b => $" <{b}>")));
         var dialogs = UserDialogs.Current;
         if (dialogs.Prompt is OpenPrompt prompt)
             d.Lines.Add(prompt.IsDate
@@ -536,7 +536,7 @@ public class Screen : INavigation
         if (alert != null)
         {
             alerts.Remove(alert);
-            alert.SetResult(Same(alert.Accept, rest));
+            alert.SetResult(alert.Accept != null && Same(alert.Accept, rest));
             return null;
         }
         if (UserDialogs.Current.Prompt is OpenPrompt prompt)

@@ -76,6 +76,19 @@ namespace CrewConnection.Tests
             Assert.False((await helpers.CheckIfWebmailAccess()).CanGetAccess);
         }
 
+        [Fact]
+        public async Task SignInGivesTrueForATokenFalseForWrongCredentialsAndAsksForANewPasswordTheFirstTime()
+        {
+            body = "{\"Status\":0,\"Exception\":null,\"Result\":\"3f2a\"}";
+            Assert.True(await api.LoginAsync("anna@ship.example", "anna123"));
+
+            body = "{\"Status\":0,\"Exception\":null,\"Result\":false}";
+            Assert.False(await api.LoginAsync("anna@ship.example", "wrong"));
+
+            body = "{\"Status\":1,\"Exception\":\"SYSTEM_SESSION_FIRST_TIME\",\"Result\":null}";
+            await Assert.ThrowsAsync<UserMustCreateNewPasswordException>(() => api.LoginAsync("bo@ship.example", "welcome"));
+        }
+
         [Theory]
         [InlineData("SYSTEM_INVALID_USER", false)]
         [InlineData("NO_USERACCESS", false)]
