@@ -397,7 +397,7 @@ public class Ship
             }
             var session = Guid.NewGuid().ToString("N");
             webmailSessions[session] = (string)user["Email"];
-            response.AppendCookie(new Cookie("webmail_session", session, Base));
+            response.AppendCookie(new Cookie("webmail_session", session, "/"));
             Write(response, Inbox((string)user["Email"]), "text/html");
             return;
         }

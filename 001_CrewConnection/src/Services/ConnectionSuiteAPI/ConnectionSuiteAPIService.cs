@@ -904,6 +904,7 @@ namespace CrewConnection.Services.ConnectionSuiteAPI
                 new KeyValuePair<string, string>("_timezone", "_default_")
             });
 
+            _client.DefaultRequestHeaders.Remove("User-Agent");
             _client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", DependencyService.Get<INativeAppSettings>()?.GetUserAgentString());
 
 
