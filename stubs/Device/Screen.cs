@@ -433,7 +433,7 @@ public class Screen : INavigation
                 }
                 if (!match.entry.IsEnabled)
                     return $"the field '{match.placeholder}' is locked";
-                match.entry.Text = rest.Length > match.placeholder.Length ? rest[(match.placeholder.Length + 1)..] : "";
+                ((IElementController)match.entry).SetValueFromRenderer(Entry.TextProperty, rest.Length > match.placeholder.Length ? rest[(match.placeholder.Length + 1)..] : "");
                 return null;
             }
             case "toggle":
@@ -441,7 +441,7 @@ public class Screen : INavigation
                 var match = d.Switches.FirstOrDefault(s => Same(s.row, rest));
                 if (match.toggle == null)
                     return $"no switch in a row '{rest}'";
-                match.toggle.IsToggled = !match.toggle.IsToggled;
+                ((IElementController)match.toggle).SetValueFromRenderer(Switch.IsToggledProperty, !match.toggle.IsToggled);
                 return null;
             }
             case "tab":

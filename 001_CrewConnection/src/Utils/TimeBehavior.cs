@@ -36,8 +36,9 @@ namespace CrewConnection.Utils
         {
             var entry = (Entry)sender;
             var shaped = Shape(args.NewTextValue);
+            // Set as the platform does, so the entry's one-way binding stays in place.
             if (entry.Text != shaped)
-                entry.Text = shaped;
+                ((IElementController)entry).SetValueFromRenderer(Entry.TextProperty, shaped);
             if (entry.BindingContext is ConnectionPageViewModel viewModel)
                 viewModel.CustomAutoLogout = shaped;
         }

@@ -135,6 +135,16 @@ namespace CrewConnection.Tests.Helpers
             return screen;
         }
 
+        /// <summary>Signs in from the login page and waits for the first tab to load.</summary>
+        public string SignIn(string user, string password, string expect = "Active carrier")
+        {
+            Wait("Sign in");
+            Do("type Username " + user);
+            Do("type Password " + password);
+            Do("tap Sign in");
+            return Wait(expect, 20);
+        }
+
         /// <summary>Looks again until the text has left the screen (or 15 s have passed).</summary>
         public string UntilGone(string text)
         {
