@@ -132,7 +132,7 @@ public class Ship
             }
             catch (ApiError e)
             {
-                reply = new JObject { ["Status"] = 1, ["Exception"] = e.Message, ["Result"] = null };
+                reply = new JObject { ["Status"] = 1, ["Exception"] = e.Message, ["Result"] = false };
             }
             Console.WriteLine($"{handler}/{action} from {caller} -> Status {reply["Status"]}{(reply["Exception"].Type == JTokenType.Null ? "" : " " + reply["Exception"])}");
             Write(context.Response, reply.ToString(Formatting.None), "application/json");
