@@ -46,12 +46,14 @@ namespace CrewConnection.Tests
         [Fact]
         public void ADeviceAlreadyGoneIsSaidToBeAlreadyDisconnected()
         {
-            using var server = new ShipServer(data => data["Users"][0]["OnlineDevices"][0]["RemainingTimeSec"] = 4);
+            var gone = System.DateTime.UtcNow.AddSeconds(16);
+            using var server = new ShipServer(data => data["Users"][0]["OnlineDevices"][0]["RemainingTimeSec"] = 15);
             using var device = new Device();
             device.SignIn("anna@ship.example", "anna123", "Sky Link");
             device.Do("tab Devices");
             device.Wait("<10.0.0.23>");
-            Thread.Sleep(5000);
+            while (System.DateTime.UtcNow < gone)
+                Thread.Sleep(200);
             device.Do("tap 10.0.0.23");
             device.Do("answer Confirm");
             Assert.DoesNotContain("<10.0.0.23>", device.Wait("The device is already disconnected"));
