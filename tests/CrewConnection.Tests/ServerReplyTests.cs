@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -10,6 +11,8 @@ using CrewConnection.Services.ConnectionSuiteAPI;
 using CrewConnection.Services.ConnectionSuiteAPIHelpers;
 using CrewConnection.Services.Networking;
 using CrewConnection.Services.SingleInstanceHttpClient;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xunit;
 
 namespace CrewConnection.Tests
@@ -19,6 +22,7 @@ namespace CrewConnection.Tests
     {
         readonly HttpListener listener = new HttpListener();
         readonly ConnectionSuiteAPIService api;
+        readonly BeaconService beacon;
         string body;
 
         public ServerReplyTests()
@@ -32,7 +36,7 @@ namespace CrewConnection.Tests
             _ = Task.Run(Serve);
 
             var http = new HttpClientService();
-            var beacon = new BeaconService(new ConnectivityService(), http) { ServerIpAddress = "127.0.0.1", Port = port };
+            beacon = new BeaconService(new ConnectivityService(), http) { ServerIpAddress = "127.0.0.1", Port = port };
             api = new ConnectionSuiteAPIService(beacon, http);
         }
 
@@ -50,6 +54,58 @@ namespace CrewConnection.Tests
         }
 
         public void Dispose() => listener.Close();
+
+        /// <summary>The alerts shown while the action runs, on a page of an app run on the main loop stand-in.</summary>
+        static List<string> Alerts(Func<Task> action)
+        {
+            var shown = new List<string>();
+            if (!Xamarin.Forms.Forms.IsInitialized)
+            {
+                Xamarin.Forms.Forms.Init(null, null);
+                StandIns.MainLoop.Start();
+            }
+            StandIns.MainLoop.Invoke(() =>
+            {
+                var page = new ContentPage { IsPlatformEnabled = true };
+                _ = new Application { MainPage = page };
+                MessagingCenter.Subscribe<Page, AlertArguments>(shown, Page.AlertSignalName, (sender, alert) =>
+                {
+                    shown.Add(alert.Message);
+                    alert.SetResult(false);
+                });
+            });
+            var run = new TaskCompletionSource<bool>();
+            StandIns.MainLoop.Post(async () =>
+            {
+                try { await action(); run.SetResult(true); }
+                catch (Exception e) { run.SetException(e); }
+            });
+            run.Task.Wait(TimeSpan.FromSeconds(20));
+            MessagingCenter.Unsubscribe<Page, AlertArguments>(shown, Page.AlertSignalName);
+            return shown;
+        }
+
+        [Fact]
+        public void AnHtmlReplyIsTheWrongServerAndAnEmptyOneASickServerEachToldOnce()
+        {
+            body = "<html><body>Captive portal</body></html>";
+            ServerException wrong = null;
+            var alerts = Alerts(async () => wrong = await Assert.ThrowsAsync<ServerException>(() => api.GetOverviewAsync()));
+            Assert.Equal("CONNECTED_TO_THE_WRONG_SERVER", wrong.Message);
+            Assert.Single(alerts);
+            Assert.Null(beacon.ServerIpAddress);
+
+            beacon.ServerIpAddress = "127.0.0.1";
+            body = "";
+            ServerException empty = null;
+            alerts = Alerts(async () =>
+            {
+                empty = await Assert.ThrowsAsync<ServerException>(() => api.GetOverviewAsync());
+                await GeneralExceptionHandler.HandleExceptionAsync(empty, api, true);
+            });
+            Assert.Equal("SOMETHING_WENT_WRONG_WITH_THE_SERVER", empty.Message);
+            Assert.Equal(new[] { "Something went wrong with the server" }, alerts);
+        }
 
         [Fact]
         public async Task StatusOneRaisesServerExceptionWithTheCode()
