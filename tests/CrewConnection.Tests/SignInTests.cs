@@ -124,6 +124,7 @@ namespace CrewConnection.Tests
             Assert.Contains("<Close>", screen);
             Assert.DoesNotContain("Connections", screen);
             Assert.Contains("\"anna@ship.example\": \"anna123\"", device.SecureStorage);
+            Assert.Contains("<Sign in>", device.Do("tap Close"));
         }
 
         [Fact]
