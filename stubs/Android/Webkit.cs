@@ -125,7 +125,7 @@ namespace Android.Webkit
         public void LoadUrl(string url)
         {
             var load = ++loads;
-            var context = MainLoop.Context;
+            var scheduler = System.Threading.SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default;
             Task.Run(() => FetchAsync(url)).ContinueWith(t =>
             {
                 if (load != loads)
@@ -150,7 +150,7 @@ namespace Android.Webkit
                     return;
                 }
                 Show(url, body);
-            }, TaskScheduler.FromCurrentSynchronizationContext() == null ? TaskScheduler.Default : TaskScheduler.FromCurrentSynchronizationContext());
+            }, scheduler);
         }
 
         async Task<(HttpResponseMessage, string)> FetchAsync(string url)

@@ -328,7 +328,6 @@ public class Screen : INavigation
     {
         if (list.ItemsSource == null)
             return;
-        int index = 0;
         foreach (var item in list.ItemsSource)
         {
             string text;
@@ -339,7 +338,6 @@ public class Screen : INavigation
             }
             else
                 text = item?.ToString();
-            var position = index++;
             d.Lines.Add("- " + text);
             d.Items.Add((text, () => list.SelectedItem = item));
         }
@@ -361,7 +359,6 @@ public class Screen : INavigation
 
     public void Run()
     {
-        Phone.Changed += () => { };
         new Thread(WatchForChanges) { IsBackground = true }.Start();
         WaitForQuiet();
         Print();
