@@ -65,7 +65,7 @@ namespace CrewConnection.Tests
             }
             using (var again = new Device(data))
             {
-                var screen = again.Wait("[Connections]", 20);
+                again.Wait("[Connections]", 20);
                 Assert.Contains("Sky Link (VSAT)", again.Wait("Sky Link"));
             }
         }
@@ -75,11 +75,7 @@ namespace CrewConnection.Tests
         {
             using var server = new ShipServer();
             using var device = new Device();
-            device.Wait("Sign in");
-            device.Do("type Username bo@ship.example");
-            device.Do("type Password welcome");
-            device.Do("tap Sign in");
-            device.Wait("You must create a new password");
+            device.SignIn("bo@ship.example", "welcome", "You must create a new password");
             device.Do("answer OK");
             device.Wait("Enter new password");
             device.Do("answer secret1");
@@ -103,11 +99,7 @@ namespace CrewConnection.Tests
         {
             using var server = new ShipServer(data => data["NetworkControl"] = false);
             using var device = new Device();
-            device.Wait("Sign in");
-            device.Do("type Username fia@ship.example");
-            device.Do("type Password fia123");
-            device.Do("tap Sign in");
-            device.Wait("SYSTEM_NETWORK_CONTROL_DISABLED");
+            device.SignIn("fia@ship.example", "fia123", "SYSTEM_NETWORK_CONTROL_DISABLED");
             Assert.DoesNotContain("fia@ship.example", device.SecureStorage);
         }
 
@@ -116,11 +108,7 @@ namespace CrewConnection.Tests
         {
             using var server = new ShipServer(data => data["NetworkControl"] = false);
             using var device = new Device();
-            device.Wait("Sign in");
-            device.Do("type Username anna@ship.example");
-            device.Do("type Password anna123");
-            device.Do("tap Sign in");
-            var screen = device.Wait("Inbox of anna");
+            var screen = device.SignIn("anna@ship.example", "anna123", "Inbox of anna");
             Assert.Contains("<Close>", screen);
             Assert.DoesNotContain("Connections", screen);
             Assert.Contains("\"anna@ship.example\": \"anna123\"", device.SecureStorage);
