@@ -95,12 +95,14 @@ namespace CrewConnection.Tests
         }
 
         [Fact]
-        public void CredentialsAreStoredOnlyAfterASignInThatOpenedAPage()
+        public void ANetworkControlRefusalStoresNothingAndTheNextUserSignsIn()
         {
             using var server = new ShipServer(data => data["NetworkControl"] = false);
             using var device = new Device();
-            device.SignIn("fia@ship.example", "fia123", "SYSTEM_NETWORK_CONTROL_DISABLED");
+            device.SignIn("fia@ship.example", "fia123", "Network control is disabled");
             Assert.DoesNotContain("fia@ship.example", device.SecureStorage);
+            device.Do("answer OK");
+            device.SignIn("anna@ship.example", "anna123", "Inbox of anna");
         }
 
         [Fact]

@@ -13,10 +13,12 @@ namespace CrewConnection.Exceptions
     public static class GeneralExceptionHandler
     {
         public const string InvalidSessionToken = "SYSTEM_INVALID_SESSION_TOKEN";
+        public const string NetworkControlDisabled = "SYSTEM_NETWORK_CONTROL_DISABLED";
 
         static readonly Dictionary<string, string> explanations = new Dictionary<string, string>
         {
             { InvalidSessionToken, "Your session has expired. Please sign in again." },
+            { NetworkControlDisabled, Resources.NetworkControlDisabled },
             { "CONNECTED_TO_THE_WRONG_SERVER", "The address answered, but not as the ship's server. Are you on the ship's network?" },
             { "SOMETHING_WENT_WRONG_WITH_THE_SERVER", Resources.ErrorSomethingWentWrongWithServer },
             { "USER_HIRE_REQUIRED", "You need an approved hire to do this." },
@@ -45,6 +47,10 @@ namespace CrewConnection.Exceptions
                 MessagingCenter.Send<object>(connectionSuiteAPIService, "LOG_OUT");
                 await Application.Current.MainPage.Navigation.PopModalAsync();
             }
+
+            // Sign-in raises this after marking the user signed in, and no page opened.
+            if (code == NetworkControlDisabled)
+                Settings.LoggedInAndPressed = Settings.IsLoggedInSetting = false;
 
             return code;
         }
