@@ -212,9 +212,11 @@ namespace Xamarin.Forms.Platform.Android
             return args.Cancel;
         }
 
-        /// <summary>The person follows a link in the page.</summary>
+        /// <summary>The person follows a link in the page, resolved against the page's URL.</summary>
         public void FollowLink(string url)
         {
+            if (Uri.TryCreate(Control.Url, UriKind.Absolute, out var page) && Uri.TryCreate(page, url, out var link))
+                url = link.ToString();
             if (!Navigating(url))
                 Control.LoadUrl(url);
         }

@@ -20,14 +20,15 @@ namespace CrewConnection.Tests
             Assert.Contains("[web " + Webmail + "]", screen);
             Assert.Matches("Webmail login anna@ship.example from 127.0.0.1 \\(Mozilla/5.0 [^()]*\\(Linux; Android 10; CrewConnection device stand-in\\)[^()]*\\([^()]*\\)[^()]*\\) -> ok", server.Log);
 
-            device.Do("web " + Webmail + "?_task=mail&_action=show&_uid=1");
+            Assert.Contains("[Crew change schedule -> /Ship/Services/Webmail/?_task=mail&_action=show&_uid=1]", screen);
+            device.Do("web /Ship/Services/Webmail/?_task=mail&_action=show&_uid=1");
             device.Wait("schedule.txt");
 
             screen = device.Do("web http://shore.example/news");
             Assert.Contains("[browser opens] http://shore.example/news", screen);
             Assert.Contains("schedule.txt", screen);
 
-            device.Do("download " + Webmail + "?_task=mail&_action=get&_uid=1");
+            device.Do("download /Ship/Services/Webmail/?_task=mail&_action=get&_uid=1");
             device.Wait("[permission] allow Storage");
             device.Do("answer Allow");
             device.Wait("Download complete");
