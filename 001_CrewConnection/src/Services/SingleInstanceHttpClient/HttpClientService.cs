@@ -15,7 +15,7 @@ namespace CrewConnection.Services.SingleInstanceHttpClient
 
         public HttpClientService()
         {
-            Client = CreateNewHttpClient();
+            CreateNewHttpClient();
         }
 
         /// <summary>A fresh client on the same handler, so the cookies are kept.</summary>
