@@ -14,7 +14,7 @@ namespace CrewConnection.Droid
         {
             byte[] discoveryRequestData = Encoding.ASCII.GetBytes("HelpINeedDatabaseConfigPlease!");
 
-            UdpClient client = new UdpClient();
+            using UdpClient client = new UdpClient();
 
             var port = _port;
 

@@ -55,7 +55,9 @@ namespace CrewConnection.Droid
         {
             base.OnStart();
 
-            // Start KeepConnectionToServerService
+            // Start KeepConnectionToServerService, bound once until OnDestroy unbinds it
+            if (ServerConnectionService != null)
+                return;
             Intent intent = new Intent(this, typeof(KeepConnectionToServerService));
             ServerConnectionService = new KeepConnectionToServerServiceConnection(this);
             BindService(intent, ServerConnectionService, Bind.AutoCreate);

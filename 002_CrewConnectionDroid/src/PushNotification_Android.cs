@@ -28,6 +28,7 @@ namespace CrewConnection.Droid
         static Notification notification;
         static RemoteViews bigNotification;
         static RemoteViews smallNotification;
+        static NotificationHandler refreshReceiver;
 
         NotificationManager notificationManager;
 
@@ -221,7 +222,9 @@ namespace CrewConnection.Droid
             IntentFilter filter = new IntentFilter();
 
             filter.AddAction(refreshActionName);
-            context.RegisterReceiver(new NotificationHandler(), filter);
+            // One receiver serves every rebuilt notification, so a tap refreshes once.
+            if (refreshReceiver == null)
+                context.RegisterReceiver(refreshReceiver = new NotificationHandler(), filter);
             bigView.SetOnClickPendingIntent(Resource.Id.notification_big_refreshButton, broadcastPendingIntent);
 
             // End: Refresh_Quota_Notification Button Handler

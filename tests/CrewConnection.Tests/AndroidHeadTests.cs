@@ -25,6 +25,13 @@ namespace CrewConnection.Tests
             device.Do("screen");
             Assert.True(Regex.Matches(server.Log, "Internet/Traffic/Quota").Count > before);
 
+            // The notification rebuilt by that refresh keeps one receiver: a tap reloads the mail once.
+            System.Threading.Thread.Sleep(3000);
+            var mail = Regex.Matches(server.Log, "Webmail login").Count;
+            device.Do("notification Refresh");
+            System.Threading.Thread.Sleep(3000);
+            Assert.Equal(mail + 1, Regex.Matches(server.Log, "Webmail login").Count);
+
             device.Do("toggle Use internet");
             Assert.DoesNotContain("[notification 1]", device.UntilGone("[notification 1]"));
         }

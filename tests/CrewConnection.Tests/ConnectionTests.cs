@@ -48,6 +48,41 @@ namespace CrewConnection.Tests
             Assert.Contains("Internet/Login/Logout from 127.0.0.1 -> Status 0", server.Log);
         }
 
+        [Fact]
+        public void TheTimeQuotaRunningOutTurnsTheSwitchOffAfterItsWarning()
+        {
+            using var server = new ShipServer(data =>
+            {
+                data["Users"][0]["TimeQuotaSec"] = 605;
+                data["Users"][0]["OnlineDevices"] = new JArray();
+            });
+            using var device = new Device();
+            device.SignIn("anna@ship.example", "anna123", "Sky Link");
+            device.Do("toggle Use internet");
+            var screen = device.Wait("[notification 1339] Time quota runs out in 5 minutes");
+            Assert.DoesNotContain("[notification 1337]", screen);
+            device.Wait("[alert] Error: You were signed out: your time quota ran out", 20);
+            Assert.Contains("Use internet  (off)", device.Do("answer OK"));
+        }
+
+        [Fact]
+        public void AReloadWithoutTheServerTellsTheErrorWithoutTheLoadingOverIt()
+        {
+            var server = new ShipServer();
+            using var device = new Device();
+            device.SignIn("anna@ship.example", "anna123", "Sky Link");
+            server.Dispose();
+            device.Do("refresh");
+            var screen = device.Wait("[alert] Error", 40);
+            // The mail tab reloads too and may tell its own error first.
+            while (!screen.Contains("Not connected to the internet"))
+            {
+                device.Do("answer Cancel");
+                screen = device.Wait("[alert] Error", 40);
+            }
+            Assert.DoesNotContain("[loading]", screen);
+        }
+
         [Theory]
         [InlineData("01:00:00", "Custom auto logout too long")]
         [InlineData("99:99:99", "Wrong time format")]
@@ -103,12 +138,16 @@ namespace CrewConnection.Tests
         [Theory]
         [InlineData("{'FreeQuotaUsed': 600}", "Quota status  Purchasing Quota (1 USD/MB)")]
         [InlineData("{'CurrentCarrierId': 2, 'TopUpAllowed': true}", "10 MB (of 14 MB)")]
+        [InlineData("{'CurrentCarrierId': 9}", "Active carrier  9")]
         [InlineData("{'FreeQuota': 0}", "[bar 100 %]")]
         [InlineData("{'FreeQuota': 0, 'FreeQuotaUsed': 0}", "[bar 0 %]")]
         [InlineData("{'PeriodName': 'Day'}", "Quota renews in  1 day(s)")]
         [InlineData("{'MBQuotaEnabled': false}", "Quota status  No restriction")]
         public void QuotaRules(string change, string expected)
         {
+            // A phone has a culture of its own, which writes infinity and NaN in its own way.
+            var culture = Environment.GetEnvironmentVariable("LANG");
+            Environment.SetEnvironmentVariable("LANG", "en_US.UTF-8");
             var values = JObject.Parse(change);
             using var server = new ShipServer(data =>
             {
@@ -128,8 +167,12 @@ namespace CrewConnection.Tests
                 data["Users"][0]["PurchasedUsed"] = 10;
             });
             using var device = new Device();
-            var screen = device.SignIn("anna@ship.example", "anna123", "Quota status");
-            Assert.Contains(expected, device.Wait(expected));
+            Environment.SetEnvironmentVariable("LANG", culture);
+            device.SignIn("anna@ship.example", "anna123", "Quota status");
+            var screen = device.Wait(expected);
+            Assert.Contains(expected, screen);
+            Assert.DoesNotContain("∞", screen);
+            Assert.DoesNotContain("NaN", screen);
         }
     }
 }

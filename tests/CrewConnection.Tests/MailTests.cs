@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using CrewConnection.Tests.Helpers;
 using Xunit;
 
@@ -36,6 +37,12 @@ namespace CrewConnection.Tests
 
             device.Do("back");
             device.Wait("Inbox of anna@ship.example");
+
+            device.Do("web /Ship/Services/Webmail/?_task=mail&_action=show&_uid=1");
+            device.Wait("schedule.txt");
+            screen = device.Do("web http://127.0.0.1:3000/calendar");
+            Assert.DoesNotContain("[browser opens] http://127.0.0.1:3000", screen);
+            Assert.DoesNotContain("The schedule for the next crew change is attached", device.Wait("Inbox of anna@ship.example"));
         }
 
         [Fact]
@@ -48,6 +55,9 @@ namespace CrewConnection.Tests
             device.Wait("Inbox of anna@ship.example");
             device.Do("web " + Webmail + "?_task=mail&_err=session");
             device.Wait("Inbox of anna@ship.example");
+            // The reload signs in to webmail again with one user agent, not one more each time.
+            Assert.Equal(2, Regex.Matches(server.Log, "Webmail login").Count);
+            Assert.DoesNotMatch("Webmail login [^\n]*Mozilla[^\n]*Mozilla", server.Log);
         }
 
         [Theory]

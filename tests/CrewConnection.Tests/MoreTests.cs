@@ -85,18 +85,37 @@ namespace CrewConnection.Tests
         }
 
         [Fact]
-        public void SignOutCompletesOnThePhoneWhenTheServerIsGone()
+        public void PasswordChangeAndSignOutTellTheErrorAndRetryWhenTheServerIsGone()
         {
             var server = new ShipServer();
             using var device = new Device();
             device.SignIn("anna@ship.example", "anna123", "Sky Link");
             More(device);
+            device.Do("tap Create new password");
+            device.Wait("Enter old password");
+            device.Do("answer anna123");
+            device.Wait("Enter new password");
             server.Dispose();
+            device.Do("answer fresh1");
+            device.Wait("Confirm new password");
+            device.Do("answer fresh1");
+            Assert.DoesNotContain("[loading]", device.Wait("[alert] Error: Not connected to the server", 40));
+            device.Do("answer Cancel");
+
+            device.Do("tap Create new password");
+            device.Wait("Enter old password");
+            device.Do("answer anna123");
+            device.Wait("[alert] Error: Not connected to the server", 40);
+            device.Do("answer Cancel");
+
             device.Do("tap Sign out");
+            device.Wait("[alert] Error", 40);
+            device.Do("answer Try again");
             device.Wait("[alert] Error", 40);
             device.Do("answer Cancel");
             Assert.Contains("[Username: ]", device.Wait("<Sign in>"));
             Assert.DoesNotContain("anna", device.SecureStorage);
+            Assert.DoesNotContain("The app crashed", device.Output);
         }
 
         [Fact]

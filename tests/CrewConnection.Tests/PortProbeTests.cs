@@ -1,9 +1,12 @@
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using CrewConnection.Helpers;
 using CrewConnection.Services.Beacon;
 using CrewConnection.Services.Networking;
 using CrewConnection.Services.SingleInstanceHttpClient;
+using CrewConnection.Tests.Helpers;
+using Xamarin.Forms;
 using Xunit;
 
 namespace CrewConnection.Tests
@@ -44,6 +47,28 @@ namespace CrewConnection.Tests
             Assert.False(await beacon.VerifyAndFindPortFromServerAsync());
             Assert.Equal(1234, beacon.Port);
             Assert.Equal("127.0.0.1", beacon.ServerIpAddress);
+        }
+
+        /// <summary>A beacon reply from an address where no port answers.</summary>
+        class SilentBeacon : IConnect
+        {
+            public Task<string> GetConnection(int port) => Task.FromResult("127.0.0.2");
+        }
+
+        [Fact]
+        public async Task ABeaconAddressThatFailsTheVersionCheckLeavesThePreviousServerInPlace()
+        {
+            InProcess.Start();
+            StandIns.Phone.DataFolder = Paths.NewFolder();
+            Settings.IPSetting = "127.0.0.1";
+            DependencyService.RegisterSingleton<IConnect>(new SilentBeacon());
+            var beacon = new BeaconService(new ConnectivityService(), new HttpClientService()) { ServerIpAddress = "127.0.0.1", Port = 8080 };
+
+            await beacon.GetBeaconAsync();
+
+            Assert.False(beacon.IsVerified);
+            Assert.Equal("127.0.0.1", beacon.ServerIpAddress);
+            Assert.Equal("127.0.0.1", Settings.IPSetting);
         }
     }
 }

@@ -11,6 +11,7 @@ using CrewConnection.Services.ConnectionSuiteAPI;
 using CrewConnection.Services.ConnectionSuiteAPIHelpers;
 using CrewConnection.Services.Networking;
 using CrewConnection.Services.SingleInstanceHttpClient;
+using CrewConnection.Tests.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
@@ -59,11 +60,7 @@ namespace CrewConnection.Tests
         static List<string> Alerts(Func<Task> action)
         {
             var shown = new List<string>();
-            if (!Xamarin.Forms.Forms.IsInitialized)
-            {
-                Xamarin.Forms.Forms.Init(null, null);
-                StandIns.MainLoop.Start();
-            }
+            InProcess.Start();
             StandIns.MainLoop.Invoke(() =>
             {
                 var page = new ContentPage { IsPlatformEnabled = true };

@@ -208,6 +208,7 @@ namespace CrewConnection.ViewModels
             }
             catch (PostToServerAsyncException exception)
             {
+                UserDialogs.Instance.HideLoading();
                 await GeneralExceptionHandler.DisplayUserErrorNetwork();
                 // This retries with no limit after the network error dialog; each failure starts
                 // the whole load again.
@@ -216,6 +217,7 @@ namespace CrewConnection.ViewModels
             }
             catch (ApiException exception)
             {
+                UserDialogs.Instance.HideLoading();
                 await GeneralExceptionHandler.DisplayUserError(Resources.ErrorTryAgain);
 
                 await InitializeAsync();
@@ -691,10 +693,10 @@ namespace CrewConnection.ViewModels
 
             }
 
-            // Both notifications share id 1337. DeactivateInternetAsync cancels them by that
-            // single id.
+            // The logout notification has id 1337 and its warning 1339, so neither replaces the
+            // other. DeactivateInternetAsync cancels both.
             CrossLocalNotifications.Current.Show(logOutTitle, logoutDescription, 1337, DateTime.Now.AddSeconds(notificationSeconds));
-            CrossLocalNotifications.Current.Show(warningTitle, warningDescriptionmessage, 1337, DateTime.Now.AddSeconds(warningNotificationSeconds));
+            CrossLocalNotifications.Current.Show(warningTitle, warningDescriptionmessage, 1339, DateTime.Now.AddSeconds(warningNotificationSeconds));
 
         }
 
@@ -763,10 +765,12 @@ namespace CrewConnection.ViewModels
 
 
                 //decrement if we are using time quota
-                if (isTimeQuotaEnabled && remainingtimeCalculated != -1)
+                // The time quota counts down only while it is a real value. The value -1 means
+                // "no time restriction" and must never be decremented; it is read before the
+                // countdown, which may itself reach -1.
+                bool timeQuotaCounting = isTimeQuotaEnabled && remainingtimeCalculated != -1;
+                if (timeQuotaCounting)
                 {
-                    // The time quota counts down only while it is a real value. The value -1 means
-                    // "no time restriction" and must never be decremented.
                     remainingtimeCalculated -= diffUnix;
                     TimeSpan ts = TimeSpan.FromSeconds(remainingtimeCalculated);
                     string remainingTime = ts.ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
@@ -798,7 +802,7 @@ namespace CrewConnection.ViewModels
                 }
 
                 //if we run out of time on time quota usage
-                if (remainingtimeCalculated < -1)
+                if (timeQuotaCounting && remainingtimeCalculated <= 0)
                 {
                     App.Current.MainPage.DisplayAlert(Resources.ErrorText, Resources.InfoTimeQuotaLogout, Resources.OkText);
                     UseInternetIsToggled = false;
@@ -828,6 +832,7 @@ namespace CrewConnection.ViewModels
             // if logout fails.
             DependencyService.Get<IPushNotification>()?.CancelLoginNotification();
             CrossLocalNotifications.Current.Cancel(1337);
+            CrossLocalNotifications.Current.Cancel(1339);
             try
             {
                 // The server logout and the UI reset happen only when this setting is true.
@@ -904,9 +909,11 @@ namespace CrewConnection.ViewModels
                 }
 
                 var carriers = await connectionSuiteAPIService.ListCarriersAsync();
-                // FirstOrDefault returns null when no carrier matches the ID, so the name lookup
-                // that follows throws instead of returning.
+                // FirstOrDefault returns null when no carrier matches the ID; the ID is then shown
+                // as it is.
                 activeCarrier = carriers.Carriers.Where(x => x.CarrierID.ToString() == activecarrierId).FirstOrDefault();
+                if (activeCarrier == null)
+                    return activecarrierId;
 
                 return activeCarrier.CarrierName + " (" + activeCarrier.TypeName + ")";
             }
@@ -999,11 +1006,11 @@ namespace CrewConnection.ViewModels
                 // progress bar. For example, 250 / 1000 gives 0.25, shown as "25 %". A quota of 0
                 // yields NaN (0/0) or Infinity (x/0), and those are clamped to 0 and 1.
                 freeQuotaPercent = usageReturn / quotaCarrier.FreeQuota; //calculate percent usage of quota
-                if (freeQuotaPercent.ToString() == "NaN")
+                if (double.IsNaN(freeQuotaPercent))
                 {
                     freeQuotaPercent = 0.0;
                 }
-                else if (freeQuotaPercent.ToString() == "Infinity")
+                else if (double.IsPositiveInfinity(freeQuotaPercent))
                 {
                     freeQuotaPercent = 1.0;
                 }
@@ -1073,11 +1080,11 @@ namespace CrewConnection.ViewModels
 
                 #region calculate the puchased quota percent and display in progressbar
                 purchasedQuotaPercent = purchaseUsage / puchasedQuota; //calculate percent usage of quota
-                if (purchasedQuotaPercent.ToString() == "NaN")
+                if (double.IsNaN(purchasedQuotaPercent))
                 {
                     purchasedQuotaPercent = 0.0;
                 }
-                else if (purchasedQuotaPercent.ToString() == "Infinity")
+                else if (double.IsPositiveInfinity(purchasedQuotaPercent))
                 {
                     purchasedQuotaPercent = 1.0;
                 }
@@ -1107,12 +1114,12 @@ namespace CrewConnection.ViewModels
                 int day = DateTime.Today.Day;
                 int month = DateTime.Today.Month;
 
-                // This is the day count until the first day of the next month. The fixed lengths
-                // used are February 28, 31-day months and 30-day months. For example, the 10th of
-                // a 31-day month gives |10 - 32| = 22.
+                // This is the day count until the first day of the next month: February has 28
+                // days, 29 in a leap year, the others 31 or 30. For example, the 10th of a 31-day
+                // month gives |10 - 32| = 22.
                 if (month == 2)
                 {
-                    daysUntilUpdated = Math.Abs(day - 29);
+                    daysUntilUpdated = Math.Abs(day - (DateTime.DaysInMonth(DateTime.Today.Year, 2) + 1));
                 }
                 else if (month == 1 || month == 3 || month == 5 || month == 7 || month == 8 || month == 10 || month == 12) //here some months have 31 days
                 {

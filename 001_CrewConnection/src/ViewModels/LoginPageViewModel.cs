@@ -403,7 +403,16 @@ namespace CrewConnection.ViewModels
                 return locateBeaconCommand ?? (locateBeaconCommand = new Command(async (props) =>
                 {
                     UserDialogs.Instance.ShowLoading(Resx.Resources.InfoAttemptingToLocateServer);
-                    await _beaconService.GetBeaconAsync();
+                    try
+                    {
+                        await _beaconService.GetBeaconAsync();
+                    }
+                    catch (Exception)
+                    {
+                        // A search that fails is told as a server not found, as at start-up.
+                        UserDialogs.Instance.HideLoading();
+                        await Application.Current.MainPage.DisplayAlert(Resx.Resources.ErrorText, Resx.Resources.ErrorUnableToLocateServer, Resx.Resources.OkText);
+                    }
                     UserDialogs.Instance.HideLoading();
                 }));
             }
@@ -510,6 +519,11 @@ namespace CrewConnection.ViewModels
                                 Settings.IsLoggedInSetting = false;
                                 UserDialogs.Instance.HideLoading();
                                 await Application.Current.MainPage.DisplayAlert(Resx.Resources.ErrorText, Resx.Resources.ErrorInvalidUsernameOrPassword, Resx.Resources.OkText);
+                            }
+                            else
+                            {
+                                // A run while a sign-in already stands opens nothing.
+                                UserDialogs.Instance.HideLoading();
                             }
                         }
                         catch (PostToServerAsyncException e)

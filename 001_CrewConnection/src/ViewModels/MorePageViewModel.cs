@@ -255,6 +255,9 @@ namespace CrewConnection.ViewModels
                       	DependencyService.Get<IPushNotification>().CancelLoginNotification();
                         CrossLocalNotifications.Current.Cancel(1337);
                         CrossLocalNotifications.Current.Cancel(1338);
+                        CrossLocalNotifications.Current.Cancel(1339);
+                        // A retry runs the whole sign-out again, which completes the local part.
+                        var retrying = false;
                         try
                         {
                             // Logs out before ForgetMeAsync. If logout throws, ForgetMeAsync is
@@ -266,6 +269,8 @@ namespace CrewConnection.ViewModels
                         {
                             if (await GeneralExceptionHandler.PromptUserError(e.Message, true))
                             {
+                                retrying = true;
+                                IsBusy = false;
                                 SignOut.Execute(null);
                             }
                             
@@ -274,6 +279,8 @@ namespace CrewConnection.ViewModels
                         {
                             if (await GeneralExceptionHandler.PromptUserError(e.Message, true))
                             {
+                                retrying = true;
+                                IsBusy = false;
                                 SignOut.Execute(null);
                             }
                         }
@@ -283,6 +290,8 @@ namespace CrewConnection.ViewModels
                             {
                                 if (await _connectionSuiteAPIService.AttemptUpdateSessionTokenAsync())
                                 {
+                                    retrying = true;
+                                    IsBusy = false;
                                     SignOut.Execute(null);
                                     return;
                                 }
@@ -291,25 +300,29 @@ namespace CrewConnection.ViewModels
                         }
                         finally
                         {
-                            // Local sign-out always completes, whatever the server result: stored
-                            // credentials are cleared, LOG_OUT is sent and the modal is closed.
-                            Settings.LoggedInAndPressed = false;
-                            try
+                            if (!retrying)
                             {
-                                // A storage failure is only reported to analytics and does not
-                                // stop the rest of the sign-out.
-                                SecureStorage.RemoveAll();
+                                // Local sign-out always completes, whatever the server result (after a
+                                // retry, in the retry's run): stored credentials are cleared, LOG_OUT
+                                // is sent and the modal is closed.
+                                Settings.LoggedInAndPressed = false;
+                                try
+                                {
+                                    // A storage failure is only reported to analytics and does not
+                                    // stop the rest of the sign-out.
+                                    SecureStorage.RemoveAll();
+                                }
+                                catch (Exception ex)
+                                {
+                                    AnalyticService.TrackError(ex);
+                                }
+                                MessagingCenter.Send<object>(this, "LOG_OUT");
+                                // The loading dialog is hidden before the modal page is popped, and
+                                // IsBusy is cleared only after navigation finishes.
+                                UserDialogs.Instance.HideLoading();
+                                await Application.Current.MainPage.Navigation.PopModalAsync();
+                                IsBusy = false;
                             }
-                            catch (Exception ex)
-                            {
-                                AnalyticService.TrackError(ex);
-                            }
-                            MessagingCenter.Send<object>(this, "LOG_OUT");
-                            // The loading dialog is hidden before the modal page is popped, and
-                            // IsBusy is cleared only after navigation finishes.
-                            UserDialogs.Instance.HideLoading();
-                            await Application.Current.MainPage.Navigation.PopModalAsync();
-                            IsBusy = false;
                         }
                     }));
             }

@@ -65,7 +65,9 @@ namespace CrewConnection.Views
                     {
                         try
                         {
-                            Device.OpenUri(new Uri(args.Url));
+                            // Port 3000 on the beacon's address is redirected below instead.
+                            if (!args.Url.StartsWith("http://" + _beaconService.ServerIpAddress + ":3000/"))
+                                Device.OpenUri(new Uri(args.Url));
                         }
                         catch (Exception)
                         {
@@ -79,9 +81,8 @@ namespace CrewConnection.Views
                         MessagingCenter.Send(this, "RELOAD");
                         webview.Source = _beaconService.GetServerUrl("/Ship/Services/Webmail/");
                     }
-                    // Navigations to port 3000 on the beacon's IP address are redirected to the
-                    // webmail root; this check runs even after an external URL was cancelled
-                    // above.
+                    // Navigations to port 3000 on the beacon's IP address, cancelled above, are
+                    // redirected to the webmail root.
                     if (args.Url.StartsWith("http://" + _beaconService.ServerIpAddress + ":3000/"))
                     {
                         webview.Source = _beaconService.GetServerUrl("/Ship/Services/Webmail/");
@@ -90,13 +91,15 @@ namespace CrewConnection.Views
             }
             catch (ServerUrlNullException)
             {
-                // When the server address is unknown, the user may retry; each accepted retry
-                // re-runs the whole handler with the same event, so a still-unknown address
-                // prompts again.
+                // When the server address is unknown, the navigation is cancelled while its event
+                // still runs, and the user may retry; each accepted retry navigates to the same
+                // link again, so a still-unknown address prompts again.
+                var args = (WebNavigatingEventArgs)e;
+                args.Cancel = true;
                 if (await Application.Current.MainPage.DisplayAlert(Resx.Resources.ErrorText,
                     $"{Resx.Resources.ErrorFailedToNavigate} - Try again?", Resx.Resources.OkText, Resx.Resources.CancelText))
                 {
-                    Navigate(source, e);
+                    webview.Source = args.Url;
                 }
             }
         }

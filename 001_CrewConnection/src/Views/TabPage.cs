@@ -119,8 +119,8 @@ namespace CrewConnection.Views
                 return true;
             }
 
-            // The alert is not awaited. The continuation runs after the user answers, and
-            // task.Result is true only when OK is chosen.
+            // The alert is not awaited. The continuation runs on the main thread after the user
+            // answers, and task.Result is true only when OK is chosen.
             DisplayAlert(Resx.Resources.AlertText, Resx.Resources.AskSignOut, Resx.Resources.OkText, Resx.Resources.CancelText)
                 .ContinueWith(async task =>
                 {
@@ -130,9 +130,10 @@ namespace CrewConnection.Views
                         {
                             await connectionSuiteAPIService.LogoutAsync(null);
                             DependencyService.Get<IPushNotification>().CancelLoginNotification();
-                            // Clears the local notifications with ids 1337 and 1338.
+                            // Clears the local notifications with ids 1337, 1338 and 1339.
                             CrossLocalNotifications.Current.Cancel(1337);
                             CrossLocalNotifications.Current.Cancel(1338);
+                            CrossLocalNotifications.Current.Cancel(1339);
                         }
                         catch (TaskCanceledException)
                         {
@@ -203,7 +204,7 @@ namespace CrewConnection.Views
                         MessagingCenter.Send<object>(this, "LOG_OUT");
                         await Navigation.PopModalAsync();
                     }
-                });
+                }, TaskScheduler.FromCurrentSynchronizationContext());
 
             return true;
         }

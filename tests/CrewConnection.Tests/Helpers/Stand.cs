@@ -34,6 +34,19 @@ namespace CrewConnection.Tests.Helpers
         }
     }
 
+    /// <summary>Xamarin.Forms and the main loop stand-in, for the app's code run in the test's own process.</summary>
+    static class InProcess
+    {
+        public static void Start()
+        {
+            if (!Xamarin.Forms.Forms.IsInitialized)
+            {
+                Xamarin.Forms.Forms.Init(null, null);
+                StandIns.MainLoop.Start();
+            }
+        }
+    }
+
     /// <summary>The ship server stand-in on 127.0.0.1:8080, from its data file with the test's changes.</summary>
     sealed class ShipServer : IDisposable
     {

@@ -66,6 +66,10 @@ namespace CrewConnection.Services.Beacon
 
             UserDialogs.Instance.ShowLoading(Resx.Resources.InfoAttemptingToLocateServer);
 
+            // The server in use before this search, put back when the found address fails the
+            // version check.
+            var previousServerIp = ServerIpAddress;
+
             try
             {
                 var serverIp = await DependencyService.Get<IConnect>().GetConnection(port);
@@ -77,9 +81,6 @@ namespace CrewConnection.Services.Beacon
                     ServerIpAddress = null;
                     return;
                 }
-                // The address is saved as soon as one is found, before any port has answered the
-                // version check.
-                Settings.IPSetting = ServerIpAddress;
                 UserDialogs.Instance.HideLoading();
             }
             catch (TimeoutException)
@@ -117,9 +118,13 @@ namespace CrewConnection.Services.Beacon
             }
 
             UserDialogs.Instance.HideLoading();
-            // When no port answers, the previous address is restored inside the call, even though
-            // the new address was already saved to settings.
+            // The address is saved only once a port has answered the version check; when none
+            // does, the previous server stays in memory and in settings.
             var result = await VerifyAndFindPortFromServerAsync();
+            if (result)
+                Settings.IPSetting = ServerIpAddress;
+            else
+                ServerIpAddress = previousServerIp;
             
             // verified *should* now be true if it was ok
             IsVerified = result;

@@ -20,6 +20,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using CrewConnection.Extra;
 using CrewConnection.Helpers;
+using CrewConnection.Utils;
 
 namespace CrewConnection.Services.ConnectionSuiteAPI
 {
@@ -51,7 +52,15 @@ namespace CrewConnection.Services.ConnectionSuiteAPI
                 Constants.KEEP_CONNECTION_TO_THE_SERVER, 
                 async (sender) => 
                 { 
-                    await IsSomeoneLoggedInAsync(); 
+                    // A keep-alive that fails is simply sent again next time; nothing waits for it.
+                    try
+                    {
+                        await IsSomeoneLoggedInAsync(); 
+                    }
+                    catch (Exception e)
+                    {
+                        AnalyticService.TrackError(e);
+                    }
                 });
 
             //Unsubscribe if we should stop logging in

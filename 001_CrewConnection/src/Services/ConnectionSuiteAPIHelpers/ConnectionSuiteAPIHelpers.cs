@@ -188,9 +188,17 @@ namespace CrewConnection.Services.ConnectionSuiteAPIHelpers
                 AnalyticService.TrackError(e);
             }
 
-            // This logs in with the entered old password before the new-password prompts. Any
-            // exception thrown here is not caught in this method.
-            await _connectionSuiteAPIService.LoginAsync(username, oldPassword);
+            // This logs in with the entered old password before the new-password prompts. A
+            // failure is shown with the choice to start again.
+            try
+            {
+                await _connectionSuiteAPIService.LoginAsync(username, oldPassword);
+            }
+            catch (Exception e) when (e is PostToServerAsyncException || e is ServerException || e is ApiException)
+            {
+                return await GeneralExceptionHandler.PromptUserError(e.Message, true)
+                    && await TryChangingPasswordAsync(username);
+            }
 
             return oldPasswordResult.Ok
                 && await TryChangingPasswordAsync(username, oldPassword);
@@ -249,8 +257,8 @@ namespace CrewConnection.Services.ConnectionSuiteAPIHelpers
                             && await TryChangingPasswordAsync(username, password);
                     }
 
-                    // The loading indicator is shown here, and the hide call below runs only when
-                    // no exception reaches the catch blocks.
+                    // The loading indicator is shown here and hidden before any answer or error
+                    // is shown.
                     UserDialogs.Instance.ShowLoading(Resources.InfoAttemptingToChangePassword);
 
                     var changedPassword = false;
@@ -261,6 +269,7 @@ namespace CrewConnection.Services.ConnectionSuiteAPIHelpers
                     }
                     catch (PostToServerAsyncException e)
                     {
+                        UserDialogs.Instance.HideLoading();
                         return (
                             await GeneralExceptionHandler.PromptUserError(e.Message, true)
                             && await TryChangingPasswordAsync(username, password)
@@ -268,7 +277,7 @@ namespace CrewConnection.Services.ConnectionSuiteAPIHelpers
                     }
                     catch (ServerException e)
                     {
-
+                        UserDialogs.Instance.HideLoading();
                         return (
                             await GeneralExceptionHandler.PromptUserError(e.Message, true)
                             && await TryChangingPasswordAsync(username, password)
@@ -276,6 +285,7 @@ namespace CrewConnection.Services.ConnectionSuiteAPIHelpers
                     }
                     catch (ApiException e)
                     {
+                        UserDialogs.Instance.HideLoading();
                         return (
                             await GeneralExceptionHandler.PromptUserError(e.Message, true)
                             && await TryChangingPasswordAsync(username, password)

@@ -69,7 +69,7 @@ namespace CrewConnection.ViewModels.Base
             builder.RegisterType<ConnectivityService>().As<IConnectivityService>();
             builder.RegisterType<ConnectionSuiteAPIHelpers>().SingleInstance();
 
-            ViewModelLocator.UseMockService = false;
+            ViewModelLocator.UseMockService = useMockServices;
             // Rebuilding disposes the previous container, and with it the singleton instances it
             // created.
             container?.Dispose();
