@@ -86,7 +86,7 @@ namespace CrewConnection.ViewModels
         private Color useInternetSwitchBackgroundColor;
         #endregion
 
-        #region Varables
+        #region Variables
         public bool UseInternetIsToggled
         {
             get => useInternetIsToggled;
@@ -206,7 +206,7 @@ namespace CrewConnection.ViewModels
                 isTimeQuotaEnabled = returnData.TimeQuotaEnabled;
                 quotaCurrency = returnData.QuotaCurrency;
             }
-            catch (PostToServerAsyncException exception)
+            catch (PostToServerAsyncException)
             {
                 UserDialogs.Instance.HideLoading();
                 await GeneralExceptionHandler.DisplayUserErrorNetwork();
@@ -215,7 +215,7 @@ namespace CrewConnection.ViewModels
                 await InitializeAsync();
                 return;
             }
-            catch (ApiException exception)
+            catch (ApiException)
             {
                 UserDialogs.Instance.HideLoading();
                 await GeneralExceptionHandler.DisplayUserError(Resources.ErrorTryAgain);
@@ -453,15 +453,15 @@ namespace CrewConnection.ViewModels
             {
                 // A retry is attempted only if the user accepts the prompt. Each failure prompts
                 // again, with no limit.
-                return (await GeneralExceptionHandler.PromptUserError(exception.Message, true) && await CheckIfInternetIsActivatedAsync()) ? true : false;
+                return (await GeneralExceptionHandler.PromptUserError(exception.Message, true) && await CheckIfInternetIsActivatedAsync());
             }
             catch (ServerException exception)
             {
-                return (await GeneralExceptionHandler.PromptUserError(exception.Message, true) && await CheckIfInternetIsActivatedAsync()) ? true : false;
+                return (await GeneralExceptionHandler.PromptUserError(exception.Message, true) && await CheckIfInternetIsActivatedAsync());
             }
             catch (ApiException exception)
             {
-                return (await GeneralExceptionHandler.PromptUserError(exception.Message, true) && await CheckIfInternetIsActivatedAsync()) ? true : false;
+                return (await GeneralExceptionHandler.PromptUserError(exception.Message, true) && await CheckIfInternetIsActivatedAsync());
             }
         }
         /// <summary>
@@ -510,7 +510,6 @@ namespace CrewConnection.ViewModels
 
         private async Task ActivateInternetAsync()
         {
-            new ConnectivityService();
             if (!NetworkService.IsConnectedToWifi())
             {
                 await App.Current.MainPage.DisplayAlert(Resources.ErrorText, Resources.ErrorNotConnectedToInternet, Resources.OkText);
@@ -649,7 +648,7 @@ namespace CrewConnection.ViewModels
             string logoutDescription = "";
             double notificationSeconds;
             string warningTitle = "";
-            string warningDescriptionmessage = "";
+            string warningDescriptionMessage = "";
             double warningNotificationSeconds;
             
 
@@ -660,7 +659,7 @@ namespace CrewConnection.ViewModels
                 
                 notificationSeconds = customAutoLogoutTimeSpan.TotalSeconds;
                 warningTitle = string.Format(Resources.WarningCustomLogout, desiredTimeBeforeLogout.Minutes);
-                warningDescriptionmessage = string.Format(Resources.WarningCustomLogout, desiredTimeBeforeLogout.Minutes);
+                warningDescriptionMessage = string.Format(Resources.WarningCustomLogout, desiredTimeBeforeLogout.Minutes);
                 // The warning fires five minutes before logout. For example, a custom time of
                 // 00:20:00 gives 1200 - 300 = 900 s. If the limit is under five minutes, the
                 // result is negative and the warning time lies in the past.
@@ -676,7 +675,7 @@ namespace CrewConnection.ViewModels
 
                 notificationSeconds = autologout;
                 warningTitle = string.Format(Resources.InfoAutologoutWarningTitle, desiredTimeBeforeLogout.Minutes);
-                warningDescriptionmessage = Resources.InfoAutologoutWarningMessage;
+                warningDescriptionMessage = Resources.InfoAutologoutWarningMessage;
                 warningNotificationSeconds = autologout - desiredTimeBeforeLogout.TotalSeconds;
 
             }
@@ -688,7 +687,7 @@ namespace CrewConnection.ViewModels
                 notificationSeconds = remainingtimeCalculated;
 
                 warningTitle = string.Format(Resources.InfoTimeQuotaWarningTitle, desiredTimeBeforeLogout.Minutes);
-                warningDescriptionmessage = Resources.InfoTimeQuotaWarningMessage;
+                warningDescriptionMessage = Resources.InfoTimeQuotaWarningMessage;
                 warningNotificationSeconds = remainingtimeCalculated - desiredTimeBeforeLogout.TotalSeconds;
 
             }
@@ -696,7 +695,7 @@ namespace CrewConnection.ViewModels
             // The logout notification has id 1337 and its warning 1339, so neither replaces the
             // other. DeactivateInternetAsync cancels both.
             CrossLocalNotifications.Current.Show(logOutTitle, logoutDescription, 1337, DateTime.Now.AddSeconds(notificationSeconds));
-            CrossLocalNotifications.Current.Show(warningTitle, warningDescriptionmessage, 1339, DateTime.Now.AddSeconds(warningNotificationSeconds));
+            CrossLocalNotifications.Current.Show(warningTitle, warningDescriptionMessage, 1339, DateTime.Now.AddSeconds(warningNotificationSeconds));
 
         }
 
@@ -737,7 +736,7 @@ namespace CrewConnection.ViewModels
 
         public void StartTimer()
         {
-            TimeSpan notifyAfterCompletemetn = new TimeSpan(0, 0, 1);
+            TimeSpan tickInterval = new TimeSpan(0, 0, 1);
 
             bool customAutologoutEnabled = customAutoLogoutTimeSpan.TotalSeconds > 0;
 
@@ -747,7 +746,7 @@ namespace CrewConnection.ViewModels
             // assuming exactly one second per tick, so time the app spent suspended is still taken
             // off all three countdowns on the next tick.
             long lastKnownUnix = (long) DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
-            Xamarin.Forms.Device.StartTimer(notifyAfterCompletemetn, () =>
+            Xamarin.Forms.Device.StartTimer(tickInterval, () =>
             {
                 long currUnix = (long)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
                 long diffUnix = currUnix - lastKnownUnix;
@@ -779,8 +778,8 @@ namespace CrewConnection.ViewModels
 
                 //decrement the autologout time and display it
                 autologout -= (int)diffUnix;
-                TimeSpan autologoutTimspan = TimeSpan.FromSeconds(autologout);
-                string autologoutString = autologoutTimspan.ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
+                TimeSpan autologoutTimeSpan = TimeSpan.FromSeconds(autologout);
+                string autologoutString = autologoutTimeSpan.ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
                 AutoLogoutText = autologoutString;
 
                 //Decrement if we are using custom logout time 
@@ -895,15 +894,15 @@ namespace CrewConnection.ViewModels
 
         private async Task<string> InitCarrierAsync()
         {
-            string activecarrierId = "";
+            string activeCarrierId = "";
             Carrier activeCarrier = null;
 
             try
             {
-                activecarrierId = await connectionSuiteAPIService.GetCurrentCarrierIDAsync();
+                activeCarrierId = await connectionSuiteAPIService.GetCurrentCarrierIDAsync();
                 // The service returns the string "False" when network control is off. The resource
                 // text is then shown in place of a carrier name.
-                if (activecarrierId == "False")
+                if (activeCarrierId == "False")
                 {
                     return Resources.NetworkControlDisabled;
                 }
@@ -911,9 +910,9 @@ namespace CrewConnection.ViewModels
                 var carriers = await connectionSuiteAPIService.ListCarriersAsync();
                 // FirstOrDefault returns null when no carrier matches the ID; the ID is then shown
                 // as it is.
-                activeCarrier = carriers.Carriers.Where(x => x.CarrierID.ToString() == activecarrierId).FirstOrDefault();
+                activeCarrier = carriers.Carriers.Where(x => x.CarrierID.ToString() == activeCarrierId).FirstOrDefault();
                 if (activeCarrier == null)
-                    return activecarrierId;
+                    return activeCarrierId;
 
                 return activeCarrier.CarrierName + " (" + activeCarrier.TypeName + ")";
             }
@@ -944,21 +943,21 @@ namespace CrewConnection.ViewModels
         private string InitQuotaStatus(QuotaInfoReturn q)
         {
             string quotaPeriodName = q.QuotaRem.PeriodName;
-            string period_q = "";
+            string periodText = "";
             // This is the free MB left in the period. At zero or below, the status switches to
             // showing the top-up price per MB.
             float freeQuota = q.QuotaRem.FreeQuota - q.QuotaUsage;
-            string Status = "";
+            string status = "";
 
             //which period?
             if (quotaPeriodName == "Month")
-                period_q = Resources.Monthly;
+                periodText = Resources.Monthly;
             else if (quotaPeriodName == "Week")
-                period_q = Resources.Weekly;
+                periodText = Resources.Weekly;
             else if (quotaPeriodName == "Day")
-                period_q = Resources.Daily;
+                periodText = Resources.Daily;
 
-            string freequotastat = period_q + " " + Resources.FreeQuota;
+            string freequotastat = periodText + " " + Resources.FreeQuota;
 
             //if freequota is 0 then status is topup, else freequota
             string topupprice = "Purchasing Quota (" + Math.Ceiling(q.QuotaRem.TopUpPrice).ToString() + " " + quotaCurrency + "/MB)";
@@ -967,14 +966,14 @@ namespace CrewConnection.ViewModels
             if (freeQuota <= 0)
             {
                 freeQuota = 0;
-                Status = topupprice;
+                status = topupprice;
             }
             else
             {
-                Status = freequotastat;
+                status = freequotastat;
             }
 
-            return Status;
+            return status;
             
 
         }
@@ -1016,7 +1015,7 @@ namespace CrewConnection.ViewModels
                 }
                 FreeQuotaProgress = freeQuotaPercent; //set progreass bar to the percent
 
-                double percent = freeQuotaPercent * (double)100; //display in textform
+                double percent = freeQuotaPercent * 100; //display in textform
                 FreeQuotaPercentageText = Math.Ceiling(percent).ToString() + " %";
                 #endregion
 
@@ -1070,16 +1069,16 @@ namespace CrewConnection.ViewModels
                 // bought. For example, a balance of 10 at a price of 0.5 per MB, with 4 MB used,
                 // gives 10 / 0.5 + 4 = 24 MB. At a price of 0 the division gives Infinity, so the
                 // balance itself is counted as MB instead.
-                float puchasedQuota = (quotaUse.UserBalance / topupprice + purchaseUsage);
+                float purchasedQuota = (quotaUse.UserBalance / topupprice + purchaseUsage);
                 if (topupprice == 0)
                 {
-                    puchasedQuota = quotaUse.UserBalance + purchaseUsage;
+                    purchasedQuota = quotaUse.UserBalance + purchaseUsage;
                 }
 
-                purchasedQuotaString = Math.Ceiling(purchaseUsage).ToString() + " MB" + " (of " + Math.Ceiling(puchasedQuota).ToString() + " MB)";
+                purchasedQuotaString = Math.Ceiling(purchaseUsage).ToString() + " MB" + " (of " + Math.Ceiling(purchasedQuota).ToString() + " MB)";
 
-                #region calculate the puchased quota percent and display in progressbar
-                purchasedQuotaPercent = purchaseUsage / puchasedQuota; //calculate percent usage of quota
+                #region calculate the purchased quota percent and display in progressbar
+                purchasedQuotaPercent = purchaseUsage / purchasedQuota; //calculate percent usage of quota
                 if (double.IsNaN(purchasedQuotaPercent))
                 {
                     purchasedQuotaPercent = 0.0;
@@ -1090,7 +1089,7 @@ namespace CrewConnection.ViewModels
                 }
                 PurchasedQuotaProgress = purchasedQuotaPercent; //set progreass bar to the percent
 
-                double percent = purchasedQuotaPercent * (double)100; //display in textform
+                double percent = purchasedQuotaPercent * 100; //display in textform
                 PurchasedQuotaPercentageText = Math.Ceiling(percent).ToString() + " %";
                 #endregion
             }
@@ -1188,8 +1187,8 @@ namespace CrewConnection.ViewModels
                     remainingtimeCalculated = total - spent;
 
                     //calculate, convert and display remaining time
-                    TimeSpan ts1 = TimeSpan.FromSeconds(remainingtimeCalculated);
-                    remainingTimeString = ts1.ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
+                    TimeSpan remainingTimeSpan = TimeSpan.FromSeconds(remainingtimeCalculated);
+                    remainingTimeString = remainingTimeSpan.ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
                 }
 
                 return remainingTimeString;

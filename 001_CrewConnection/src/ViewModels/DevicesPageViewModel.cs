@@ -152,7 +152,7 @@ namespace CrewConnection.ViewModels
 
                 await GeneralExceptionHandler.HandleExceptionAsync(e, _connectionSuiteAPIService);
             }
-            catch (PostToServerAsyncException e)
+            catch (PostToServerAsyncException)
             {
                 // When the server cannot be reached, every shown device is marked disconnected and
                 // the list and table are emptied, so no stale entries stay on screen.
@@ -182,8 +182,7 @@ namespace CrewConnection.ViewModels
         /// </summary>
         public async Task GetActiveDevicesAsync()
         {
-            CheckResult[] loginDevices = null;
-            loginDevices = await _connectionSuiteAPIService.GetActiveLoginsAsync();
+            CheckResult[] loginDevices = await _connectionSuiteAPIService.GetActiveLoginsAsync();
 
             NumberOfDevicesLoggedIn = loginDevices.Length;
 
@@ -193,7 +192,7 @@ namespace CrewConnection.ViewModels
             // table can only be cleared, not have single rows removed.
             for (int i = ActiveDevices.Count - 1; i >= 0; i--)
             {
-                if (!loginDevices.Any(device => device.IpAddress == ActiveDevices.ElementAt(i).IpAddress))
+                if (!loginDevices.Any(device => device.IpAddress == ActiveDevices[i].IpAddress))
                 {
                     deviceMissing = true;
                 }
@@ -222,14 +221,14 @@ namespace CrewConnection.ViewModels
             {
                 CheckResult device = loginDevices[i];
                 // A missing remaining time counts as 0.
-                int remaining_time = device.RemainingTimeSec.GetValueOrDefault();
+                int remainingTime = device.RemainingTimeSec.GetValueOrDefault();
                 bool existAlready = false;
                 foreach (CheckResult item in ActiveDevices)
                 {
                     if (item.IpAddress == loginDevices[i].IpAddress)
                     {
                         existAlready = true;
-                        item.RemainingTimeSec = remaining_time;
+                        item.RemainingTimeSec = remainingTime;
                     }
                 }
 
@@ -249,9 +248,9 @@ namespace CrewConnection.ViewModels
                     ActiveDevices.Add(device);
                     addDevice(device);
 
-                    // Writes the remaining time back through the collection after the table has
-                    // the device, so the cell receives a property change.
-                    ActiveDevices.ElementAt(ActiveDevices.IndexOf(device)).RemainingTimeSec = remaining_time;
+                    // Writes the remaining time again after the table has the device, so the cell
+                    // receives a property change.
+                    device.RemainingTimeSec = remainingTime;
                 }
             }
 

@@ -160,7 +160,7 @@ namespace CrewConnection.ViewModels
             _beaconService = beaconService;
             _connectionSuiteAPIHelpers = connectionSuiteAPIHelpers;
             isInTheVeryBeginning = true;
-            beaconService.VerifiedChanged += RestService_VerifiedChanged;
+            beaconService.VerifiedChanged += BeaconService_VerifiedChanged;
 
             MessagingCenter.Subscribe<object>(this, "LOG_OUT", sender =>
             {
@@ -172,7 +172,7 @@ namespace CrewConnection.ViewModels
         /// When the server becomes verified and the user was logged in before with credentials
         /// filled, login runs on its own.
         /// </summary>
-        private void RestService_VerifiedChanged(object sender, bool e)
+        private void BeaconService_VerifiedChanged(object sender, bool e)
         {
             IsVerified = e;
             if(e)
@@ -443,15 +443,15 @@ namespace CrewConnection.ViewModels
                             // Stored before the login call because it chooses the page opened
                             // after login.
                             Settings.IsNetworkControlEnabled = await CheckIfCarrierAsync();
-                            bool s = await _connectionSuiteAPIService.LoginAsync(Username.Value, Password.Value);
+                            bool loggedIn = await _connectionSuiteAPIService.LoginAsync(Username.Value, Password.Value);
 
                             // LoggedInAndPressed stops a second login run, such as one from a
                             // verification event, from opening the pages twice.
-                            if (s && !Settings.LoggedInAndPressed)
+                            if (loggedIn && !Settings.LoggedInAndPressed)
                             {
                                 WebmailHasAccess webmailHasAccess = await _connectionSuiteAPIHelpers.CheckIfWebmailAccess();
 
-                                string servProdName = await _connectionSuiteAPIService.GetVersionInfoAsync();
+                                string serverVersionInfo = await _connectionSuiteAPIService.GetVersionInfoAsync();
 
                                 Dictionary<string, string> properties = new Dictionary<string, string> {
                                     {"Server version", _connectionSuiteAPIService.ServerVersion }
@@ -464,11 +464,11 @@ namespace CrewConnection.ViewModels
 
                                 // Unhooked so a later verification change does not start another
                                 // automatic login.
-                                _beaconService.VerifiedChanged -= RestService_VerifiedChanged;
+                                _beaconService.VerifiedChanged -= BeaconService_VerifiedChanged;
                                 Settings.IsLoggedInSetting = true;
 
                                 // If Network Control enabled -> TabPage
-                                bool canParseServVer = Version.TryParse(servProdName, out Version servVer);
+                                bool canParseServVer = Version.TryParse(serverVersionInfo, out Version servVer);
                                 // Network control opens the tab page; without it, mail opens only
                                 // when the server version parses, is at least the mail minimum and
                                 // webmail access is granted; otherwise the disabled error is
@@ -512,7 +512,7 @@ namespace CrewConnection.ViewModels
                                 }
                                 
                             }
-                            else if (!s && !Settings.LoggedInAndPressed)
+                            else if (!loggedIn && !Settings.LoggedInAndPressed)
                             {
                                 // Stops an automatic login from retrying with credentials the
                                 // server refused.
@@ -534,7 +534,7 @@ namespace CrewConnection.ViewModels
                                 LoginCommand.Execute(null);
                             }
                         }
-                        catch (UserMustCreateNewPasswordException e)
+                        catch (UserMustCreateNewPasswordException)
                         {
                             UserDialogs.Instance.HideLoading();
                             // The password field is cleared after the password change flow so the

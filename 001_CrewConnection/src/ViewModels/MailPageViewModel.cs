@@ -86,11 +86,11 @@ namespace CrewConnection.ViewModels
         {
             try
             {
-                var rpcVessel = await _connectionSuiteAPIHelpers.CheckIfWebmailAccess();
+                var webmailHasAccess = await _connectionSuiteAPIHelpers.CheckIfWebmailAccess();
 
                 // The hire prompt does not stop loading. After either alert, whether or not a hire
                 // was requested, execution still fetches the webmail page below.
-                if (rpcVessel.Exception == "NO_HIRE")
+                if (webmailHasAccess.Exception == "NO_HIRE")
                 {
                     var hire = await _connectionSuiteAPIService.GetHireStatusAsync();
 

@@ -265,23 +265,23 @@ namespace CrewConnection.Services.ConnectionSuiteAPI
 
             var webPageData = await PostToServerAsync(parameters, "Ship/Services/API/index.php?handler=Internet/Login&action=Login");
 
-            Response respons;
+            Response response;
             try
             {
-                respons = JsonConvert.DeserializeObject<Response>(webPageData);
+                response = JsonConvert.DeserializeObject<Response>(webPageData);
             }
             catch (Exception)
             {
                 throw new ApiException();
             }
 
-            if (respons.Result is string loginIDNew)
+            if (response.Result is string loginIDNew)
             {
                 loginID = loginIDNew;
             }
-            else if(respons.Status == 1)
+            else if(response.Status == 1)
             {
-                throw new ServerException(respons.Exception);
+                throw new ServerException(response.Exception);
             }
             else
             {
@@ -865,14 +865,14 @@ namespace CrewConnection.Services.ConnectionSuiteAPI
 
             var webPageData = await PostToServerAsync(parameters, "Ship/Services/API/index.php?handler=Vessel/Info&action=VersionInfo");
 
-            Response respons = JsonConvert.DeserializeObject<Response>(webPageData);
+            Response response = JsonConvert.DeserializeObject<Response>(webPageData);
 
-            if (respons.Status == 1)
+            if (response.Status == 1)
             {
-                throw new ServerException(respons.Exception);
+                throw new ServerException(response.Exception);
             }
 
-            if (respons.Result is string versionInfo)
+            if (response.Result is string versionInfo)
             {
                 ServerVersion = versionInfo;
                 return versionInfo;
@@ -887,14 +887,14 @@ namespace CrewConnection.Services.ConnectionSuiteAPI
 
             var webPageData = await PostToServerAsync(parameters, "Ship/Services/API/index.php?handler=User/Webmail&action=HasAccess");
 
-            Response respons = JsonConvert.DeserializeObject<Response>(webPageData);
+            Response response = JsonConvert.DeserializeObject<Response>(webPageData);
 
-            if (respons.Status == 1)
+            if (response.Status == 1)
             {
-                throw new ServerException(respons.Exception);
+                throw new ServerException(response.Exception);
             }
 
-            return JsonConvert.DeserializeObject<WebmailHasAccess>(respons.Result.ToString());
+            return JsonConvert.DeserializeObject<WebmailHasAccess>(response.Result.ToString());
         }
 
         public async Task<String> GetWebMailUrlAsync()
@@ -934,7 +934,7 @@ namespace CrewConnection.Services.ConnectionSuiteAPI
 
             var webmailCookie = await response.Content.ReadAsStringAsync();
             
-            UserCookieContainer.CookieContainer = (CookieContainer)_handler.CookieContainer;
+            UserCookieContainer.CookieContainer = _handler.CookieContainer;
 
             return webmailCookie;
         }

@@ -83,21 +83,21 @@ namespace CrewConnection.Services.ConnectionSuiteAPIHelpers
             if (!datePromptResult.Ok)
                 return false;
 
-            DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-            long now = (long)(DateTime.Now - dtDateTime).TotalSeconds;
+            long now = (long)(DateTime.Now - unixEpoch).TotalSeconds;
             // DateTime.Now has Kind Local and the picked date is Unspecified, so both subtractions
             // use clock values against the UTC epoch without conversion. For example, midnight on
             // 2 January 1970 gives 86400 seconds.
-            long datePromptUnx = (long)(datePrompt - dtDateTime).TotalSeconds;
+            long datePromptUnix = (long)(datePrompt - unixEpoch).TotalSeconds;
 
             try
             {
-                var createHireAsyncResult = await _connectionSuiteAPIService.CreateHireAsync(now, datePromptUnx);
+                var hireStatus = await _connectionSuiteAPIService.CreateHireAsync(now, datePromptUnix);
 
                 // A Status of 1 means the hire was registered. Any other status shows the
                 // pending-hire alert instead.
-                if (createHireAsyncResult.Status == 1)
+                if (hireStatus.Status == 1)
                 {
                     // Pressing OK returns true at once without sending GET_HIRE_STATUS. Cancel
                     // falls through to the message and then returns false.
