@@ -53,24 +53,24 @@ namespace CrewConnection
               return;
             }
 
-            bool WiFiEnabled = false;
+            bool wifiEnabled = false;
             // Any WiFi entry counts; an empty list means no WiFi.
             foreach (Plugin.Connectivity.Abstractions.ConnectionType c in args.ConnectionTypes)
             {
                 if (c == Plugin.Connectivity.Abstractions.ConnectionType.WiFi)
                 {
-                    WiFiEnabled = true;
+                    wifiEnabled = true;
                     break;
                 }
             }
 
-            if (!WiFiEnabled)
+            if (!wifiEnabled)
             {
                 if (IsConnectedToWiFi)
                 {
                     // It looked like we had WiFi before, but we do not
                     // anymore. Display a warning.
-                    IsConnectedToWiFi = WiFiEnabled;
+                    IsConnectedToWiFi = wifiEnabled;
 
                     // The flag was cleared before this await, so another event while the alert is
                     // open shows no second one.
@@ -81,7 +81,7 @@ namespace CrewConnection
             }
 
             // Update our property
-            IsConnectedToWiFi = WiFiEnabled;
+            IsConnectedToWiFi = wifiEnabled;
         }
 
         private void InitAppCenter()

@@ -10,13 +10,11 @@ namespace CrewConnection.Droid
 {
     public class Connect_Android : IConnect
     {
-        public async Task<string> GetConnection(int _port)
+        public async Task<string> GetConnection(int port)
         {
             byte[] discoveryRequestData = Encoding.ASCII.GetBytes("HelpINeedDatabaseConfigPlease!");
 
             using UdpClient client = new UdpClient();
-
-            var port = _port;
 
             var ep = new IPEndPoint(IPAddress.Parse(Helpers.Settings.BeaconAddressSetting), port);
 

@@ -25,8 +25,8 @@ namespace CrewConnection.Droid
             if ((int)Build.VERSION.SdkInt >= 21)
             {
                 Control.ProgressBackgroundTintMode = PorterDuff.Mode.Add;
-                Control.ProgressBackgroundTintList = ColorStateList.ValueOf((Xamarin.Forms.Color.FromHex("FF008000")).ToAndroid());
-                Control.ProgressTintList = ColorStateList.ValueOf((Xamarin.Forms.Color.FromHex("FFFF0000")).ToAndroid());
+                Control.ProgressBackgroundTintList = ColorStateList.ValueOf(Xamarin.Forms.Color.FromHex("FF008000").ToAndroid());
+                Control.ProgressTintList = ColorStateList.ValueOf(Xamarin.Forms.Color.FromHex("FFFF0000").ToAndroid());
                 Control.ScaleY = 5f;
             }
         }

@@ -23,7 +23,7 @@ namespace CrewConnection.Droid
             catch (Exception)
             {
             }
-            return Dns.GetHostEntry(Dns.GetHostName()).AddressList.GetValue(0).ToString();
+            return Dns.GetHostEntry(Dns.GetHostName()).AddressList[0].ToString();
 		}
     }
 }

@@ -45,10 +45,10 @@ namespace CrewConnection.Droid
             UserDialogs.Init(this);
             PullToRefreshLayoutRenderer.Init();
             LocalNotificationsImplementation.NotificationIconId = Resource.Drawable.Logo;
-            var App = new App();
-            App.SavePropertiesAsync();
+            var app = new App();
+            app.SavePropertiesAsync();
 
-            LoadApplication(App);
+            LoadApplication(app);
         }
 
         protected override void OnStart()

@@ -82,7 +82,6 @@ namespace CrewConnection.Droid
                 .SetStyle(new NotificationCompat.DecoratedCustomViewStyle())
                 .SetSubText(string.Format("{0} % used", (int)Math.Round(freeQuotaProgress * 100)));
 
-            Bitmap bmp = BitmapFactory.DecodeResource(context.Resources, Resource.Drawable.timer);
             notification = notificationCompat.Build();
 
             formatAutoLogout = GetFormattedTimeRemainingFromFloat(autologoutStatic);

@@ -62,8 +62,6 @@ namespace Android.Content.PM
 
 namespace Android.Content.Res
 {
-    public class Resources { }
-
     public class ColorStateList
     {
         public Android.Graphics.Color Color { get; private set; }
@@ -83,13 +81,6 @@ namespace Android.Graphics
     public static class PorterDuff
     {
         public enum Mode { Add, Multiply, SrcIn }
-    }
-
-    public class Bitmap { public int ResourceId; }
-
-    public static class BitmapFactory
-    {
-        public static Bitmap DecodeResource(Android.Content.Res.Resources resources, int id) => new Bitmap { ResourceId = id };
     }
 }
 
@@ -190,8 +181,6 @@ namespace Android.Content
         static readonly Dictionary<IServiceConnection, Service> bound = new Dictionary<IServiceConnection, Service>();
 
         public string PackageName => "com.crewconnection.app";
-
-        public Android.Content.Res.Resources Resources { get; } = new Android.Content.Res.Resources();
 
         public object GetSystemService(string name) =>
             name == NotificationService ? (object)NotificationManager.Instance

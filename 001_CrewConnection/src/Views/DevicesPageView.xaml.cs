@@ -16,7 +16,7 @@ namespace CrewConnection.Views
 		{
 			InitializeComponent ();
 
-			if (Device.RuntimePlatform == "Android") {
+			if (Device.RuntimePlatform == Device.Android) {
 				contentPage.BackgroundColor = Color.White;
 			} else {
 				// Off Android the page takes the table's own background so the area around the

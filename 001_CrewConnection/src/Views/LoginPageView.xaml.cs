@@ -16,10 +16,10 @@ namespace CrewConnection.Views
         // Fixing the fault where the login page's nav bar is overwritten with the colours of the previous table by just setting it.
         protected override void OnAppearing()
         {
-            Color garratoTurquoise = (Color)Application.Current.Resources["GarratoAqua"];
+            Color garratoAqua = (Color)Application.Current.Resources["GarratoAqua"];
             // The null-conditional skips the colour change when no platform implementation of
             // INativeAppSettings is registered.
-            DependencyService.Get<INativeAppSettings>()?.SetNavigationBarColor(garratoTurquoise);
+            DependencyService.Get<INativeAppSettings>()?.SetNavigationBarColor(garratoAqua);
         }
 
         // When the user taps Next or Done., username or password text fields

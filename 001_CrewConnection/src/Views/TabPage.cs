@@ -40,7 +40,7 @@ namespace CrewConnection.Views
         {
             Title = "CrewConnection";
 
-            ((TabbedPage)this).On<Android>().SetToolbarPlacement(ToolbarPlacement.Bottom);
+            On<Android>().SetToolbarPlacement(ToolbarPlacement.Bottom);
 
             connectionSuiteAPIService = connectionSuiteApiService;
 
@@ -49,13 +49,13 @@ namespace CrewConnection.Views
             if (connectivityService == null)
                 connectivityService = new ConnectivityService();
 
-            var ConnectionPage = new ConnectionPageView();
-            var DevicesPage = new DevicesPageView();
-            var MorePage = new MorePageView();
+            var connectionPage = new ConnectionPageView();
+            var devicesPage = new DevicesPageView();
+            var morePage = new MorePageView();
             
-            var connectionNavPage = new NavigationPage(ConnectionPage);
-            var devicesNavPage = new NavigationPage(DevicesPage);
-            var moreNavPage = new NavigationPage(MorePage);
+            var connectionNavPage = new NavigationPage(connectionPage);
+            var devicesNavPage = new NavigationPage(devicesPage);
+            var moreNavPage = new NavigationPage(morePage);
 
             connectionNavPage.Title = "Connections";
             devicesNavPage.Title = "Devices";
@@ -100,9 +100,8 @@ namespace CrewConnection.Views
         /// </summary>
         protected override void OnAppearing()
         {
-            Color WhiteSmoke = Color.WhiteSmoke;
-            BarBackgroundColor = WhiteSmoke;
-            DependencyService.Get<INativeAppSettings>()?.SetNavigationBarColor(WhiteSmoke);
+            BarBackgroundColor = Color.WhiteSmoke;
+            DependencyService.Get<INativeAppSettings>()?.SetNavigationBarColor(Color.WhiteSmoke);
         }
 
         /// <summary>
@@ -141,23 +140,23 @@ namespace CrewConnection.Views
                             // ForgetMeAsync and the local cleanup below still run.
                             await DisplayAlert(Resx.Resources.ErrorText, Resx.Resources.ErrorUnableToSignOut, Resx.Resources.OkText, Resx.Resources.CancelText);
                         }
-                        catch (PostToServerAsyncException re)
+                        catch (PostToServerAsyncException ex)
                         {
                             // If the user chooses to retry, the sign-out prompt is shown again
                             // from the start. Either way, this attempt ends here.
-                            if (await GeneralExceptionHandler.PromptUserError(re.Message, true))
+                            if (await GeneralExceptionHandler.PromptUserError(ex.Message, true))
                                 OnBackButtonPressed();
                             return;
                         }
-                        catch (ApiException are)
+                        catch (ApiException ex)
                         {
-                            if (await GeneralExceptionHandler.PromptUserError(are.Message, true))
+                            if (await GeneralExceptionHandler.PromptUserError(ex.Message, true))
                                 OnBackButtonPressed();
                             return;
                         }
-                        catch (ServerException sre)
+                        catch (ServerException ex)
                         {
-                            if (await GeneralExceptionHandler.PromptUserError(sre.Message, true))
+                            if (await GeneralExceptionHandler.PromptUserError(ex.Message, true))
                                 OnBackButtonPressed();
                             return;
                         }

@@ -201,14 +201,14 @@ namespace CrewConnection.Droid.CustomRenderers
             _activity.FileUploadCallback = filePathCallback;
 
             //Open a chooser
-            var i = new Intent(Android.Content.Intent.ActionGetContent);
+            var intent = new Intent(Android.Content.Intent.ActionGetContent);
             // This limits the choice to content that can be opened as a stream.
-            i.AddCategory(Intent.CategoryOpenable);
-            i.SetType("*/*");
+            intent.AddCategory(Intent.CategoryOpenable);
+            intent.SetType("*/*");
 
             // The result comes back to MainActivity under FILECHOOSER_RESULTCODE, which has to
             // pass it to the stored FileUploadCallback.
-            _activity.StartActivityForResult(Intent.CreateChooser(i, "File Chooser"), MainActivity.FILECHOOSER_RESULTCODE);
+            _activity.StartActivityForResult(Intent.CreateChooser(intent, "File Chooser"), MainActivity.FILECHOOSER_RESULTCODE);
 
             // Returning true tells the WebView that the app handles the chooser and will invoke
             // the callback.

@@ -106,9 +106,8 @@ namespace CrewConnection.ViewModels.Base
 
             // Only DevicesPageView receives its table callbacks. Initialisation is started but not
             // awaited, so wiring returns before loading finishes.
-            if (view as DevicesPageView != null)
+            if (view is DevicesPageView devicesView)
             {
-                var devicesView = view as DevicesPageView;
                 (view.BindingContext as ViewModelBase).InitializeAsync(devicesView.AddDevice, devicesView.ClearTableSection);
                 return;
             }
