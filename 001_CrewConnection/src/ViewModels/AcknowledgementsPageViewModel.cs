@@ -54,19 +54,19 @@ namespace CrewConnection.ViewModels
 
             var licenses = LicenseModel.FromJson(licensesJson);
 
-            foreach (var l in licenses) {
-                switch (l.License)
+            foreach (var license in licenses) {
+                switch (license.License)
                 {
                     case License.Apache20:
                         // Fills the #author and #year placeholders in the shared Apache text, for
                         // example "#year #author" becomes "2015 Jane".
-                        l.Description = apacheDescription.Replace("#author", l.Author).Replace("#year", l.Year);
+                        license.Description = apacheDescription.Replace("#author", license.Author).Replace("#year", license.Year);
                         break;
                     case License.Mit:
-                        l.Description = mitDescription.Replace("#author", l.Author).Replace("#year", l.Year);
+                        license.Description = mitDescription.Replace("#author", license.Author).Replace("#year", license.Year);
                         break;
                 }
-                AcknowledgementList.Add(l);
+                AcknowledgementList.Add(license);
             }
         }
     }

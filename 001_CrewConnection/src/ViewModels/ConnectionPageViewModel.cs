@@ -304,16 +304,14 @@ namespace CrewConnection.ViewModels
                     return;
                 }
 
-                string quotaStatus = InitQuotaStatus(quotaReturn);
-                QuotaStatus = quotaStatus;
+                QuotaStatus = InitQuotaStatus(quotaReturn);
 
                 #region set freequota text
                 FreeQuotaText = string.Format("{0} MB (of {1} MB)", quotaReturn.QuotaUsage, quotaReturn.QuotaRem.FreeQuota);
                 FreeQuotaItemIsVisible = true;
                 #endregion
 
-                string quotaUpdated = InitQuotaUpdatedIn(quotaReturn);
-                QuotaUpdateText = quotaUpdated;
+                QuotaUpdateText = InitQuotaUpdatedIn(quotaReturn);
                 QuotaUpdateIsVisible = true;
 
                 string purchasedQuotaString = InitPurchasedQuota(quotaUse, quotaReturn);
@@ -339,8 +337,7 @@ namespace CrewConnection.ViewModels
 
             if (isTimeQuotaEnabled)
             {
-                string timeLeftString = await InitRemTimeAsync();
-                RemainingTime = timeLeftString;
+                RemainingTime = await InitRemTimeAsync();
 
                 // A value of -1 means unrestricted, and in that case no remaining time row is
                 // shown.
@@ -771,16 +768,12 @@ namespace CrewConnection.ViewModels
                 if (timeQuotaCounting)
                 {
                     remainingtimeCalculated -= diffUnix;
-                    TimeSpan ts = TimeSpan.FromSeconds(remainingtimeCalculated);
-                    string remainingTime = ts.ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
-                    RemainingTime = remainingTime;
+                    RemainingTime = TimeSpan.FromSeconds(remainingtimeCalculated).ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
                 }
 
                 //decrement the autologout time and display it
                 autologout -= (int)diffUnix;
-                TimeSpan autologoutTimeSpan = TimeSpan.FromSeconds(autologout);
-                string autologoutString = autologoutTimeSpan.ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
-                AutoLogoutText = autologoutString;
+                AutoLogoutText = TimeSpan.FromSeconds(autologout).ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
 
                 //Decrement if we are using custom logout time 
                 if (customAutologoutEnabled)

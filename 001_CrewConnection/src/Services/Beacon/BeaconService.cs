@@ -72,8 +72,7 @@ namespace CrewConnection.Services.Beacon
 
             try
             {
-                var serverIp = await DependencyService.Get<IConnect>().GetConnection(port);
-                ServerIpAddress = serverIp;
+                ServerIpAddress = await DependencyService.Get<IConnect>().GetConnection(port);
                 if (string.IsNullOrEmpty(ServerIpAddress))
                 {
                     UserDialogs.Instance.HideLoading();
