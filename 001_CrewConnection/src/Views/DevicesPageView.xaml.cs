@@ -17,12 +17,12 @@ namespace CrewConnection.Views
 			InitializeComponent ();
 
 			if (Device.RuntimePlatform == Device.Android) {
-				contentPage.BackgroundColor = Color.White;
+				contentLayout.BackgroundColor = Color.White;
 			} else {
 				// Off Android the page takes the table's own background so the area around the
 				// table matches it; the table is named in XAML, so this only works after
 				// InitializeComponent.
-				contentPage.BackgroundColor = tableView.BackgroundColor;
+				contentLayout.BackgroundColor = tableView.BackgroundColor;
 			}
 		}
 
