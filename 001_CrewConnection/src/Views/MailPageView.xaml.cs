@@ -58,6 +58,9 @@ namespace CrewConnection.Views
             {
                 if (e is WebNavigatingEventArgs args)
                 {
+                    // Port 3000 on the beacon's address is redirected to the webmail root, not
+                    // opened in the browser.
+                    bool toBeaconPort3000 = args.Url.StartsWith("http://" + _beaconService.ServerIpAddress + ":3000/");
                     // Every navigation outside the webmail prefix opens in the system browser and
                     // is cancelled here, so the embedded view stays on webmail pages; a failure to
                     // open the external link is swallowed, but the navigation is still cancelled.
@@ -65,8 +68,7 @@ namespace CrewConnection.Views
                     {
                         try
                         {
-                            // Port 3000 on the beacon's address is redirected below instead.
-                            if (!args.Url.StartsWith("http://" + _beaconService.ServerIpAddress + ":3000/"))
+                            if (!toBeaconPort3000)
                                 Device.OpenUri(new Uri(args.Url));
                         }
                         catch (Exception)
@@ -81,9 +83,7 @@ namespace CrewConnection.Views
                         MessagingCenter.Send(this, "RELOAD");
                         webview.Source = _beaconService.GetServerUrl("/Ship/Services/Webmail/");
                     }
-                    // Navigations to port 3000 on the beacon's IP address, cancelled above, are
-                    // redirected to the webmail root.
-                    if (args.Url.StartsWith("http://" + _beaconService.ServerIpAddress + ":3000/"))
+                    if (toBeaconPort3000)
                     {
                         webview.Source = _beaconService.GetServerUrl("/Ship/Services/Webmail/");
                     }
